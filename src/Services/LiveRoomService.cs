@@ -39,7 +39,7 @@ public class LiveRoomService
             using var resp = await Http.SendAsync(req, cts.Token);
             var json = await resp.Content.ReadAsStringAsync();
 
-            if (ApiAuth.HandleIfUnauthorized(resp, json, forceLogin: false))
+            if (ApiAuth.HandleIfUnauthorized(resp, json, notify: false))
                 return false;
 
             if (!resp.IsSuccessStatusCode)
@@ -100,7 +100,7 @@ public class LiveRoomService
             HttpDebugLog.Info($"[HTTP] Status: {(int)response.StatusCode} {response.StatusCode}");
             HttpDebugLog.Info($"[HTTP] Response: {(json.Length > 500 ? json[..500] + "..." : json)}");
 
-            if (ApiAuth.HandleIfUnauthorized(response, json, forceLogin: true))
+            if (ApiAuth.HandleIfUnauthorized(response, json, notify: true))
                 return (false, new List<LiveRoom>(), false, "登录已失效，请重新登录");
 
             if (!response.IsSuccessStatusCode)

@@ -94,7 +94,7 @@ public class AppSettings
             Host = LastRoomHost,
             Audience = LastRoomAudience,
             OnlineNum = LastRoomOnlineNum,
-            Status = Enum.IsDefined(typeof(LiveRoomStatus), LastRoomStatus) ? (LiveRoomStatus)LastRoomStatus : LiveRoomStatus.Off,
+            Status = Enum.IsDefined(typeof(LiveRoomStatus), LastRoomStatus) ? (LiveRoomStatus)LastRoomStatus : LiveRoomStatus.Idle,
         };
     }
 

@@ -33,7 +33,7 @@ public class WalletService
             var text = await resp.Content.ReadAsStringAsync();
             HttpDebugLog.Info($"[HTTP] Status: {(int)resp.StatusCode} {resp.StatusCode}");
             HttpDebugLog.Info("[HTTP] Response: " + (text.Length > 500 ? text.Substring(0, 500) + "..." : text));
-            if (ApiAuth.HandleIfUnauthorized(resp, text, preserveSession: true))
+            if (ApiAuth.HandleIfUnauthorized(resp, text, notify: false))
                 return (false, 0, "登录已失效，请重新登录");
             using var doc = JsonDocument.Parse(text);
             var root = doc.RootElement;
