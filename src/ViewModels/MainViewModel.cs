@@ -87,7 +87,7 @@ namespace FenlaRex.ViewModels
                 Y = 40,
                 LockAspectRatio = true
             };
-            camSrc.SetDisplaySizeFromNative(1920, 1080, Compositor.CanvasWidth, Compositor.CanvasHeight, 0.35, preserveAspect: true);
+            camSrc.SetDisplaySizeFromNative(1920, 1080, Compositor.CanvasWidth, Compositor.CanvasHeight, 0.35, initAspectRatio: true);
             Compositor.AddSource(camSrc);
             SelectedSource = camSrc;
 
@@ -264,7 +264,7 @@ namespace FenlaRex.ViewModels
                 if (_localCdn.IsPushing || _cdnProgramAudio)
                     _localCdn.StartWasapiMix(AppSettings.Current.PreferredMicPid);
                 else
-                    EnsureAlwaysOnAudio(forceRestart: true);
+                    EnsureAlwaysOnAudio(forceRestartMic: true);
                 OnLogMessage(I18n.T("Log.MicReopened"));
             }
             catch (Exception ex)
@@ -337,7 +337,7 @@ namespace FenlaRex.ViewModels
                     CaptureIsWindow = isWin,
                     CaptureIsMainScreen = source.isMainScreen
                 };
-                screenSrc.SetDisplaySizeFromNative(nativeW, nativeH, canvasW, canvasH, scaleFactor: 1.0);
+                screenSrc.SetDisplaySizeFromNative(nativeW, nativeH, canvasW, canvasH, maxScale: 1.0);
                 Compositor.AddSource(screenSrc);
 
                 var screenCapturer = new ScreenCapturer(screenSrc, source.sourceId, isWin, captureBounds,
@@ -398,7 +398,7 @@ namespace FenlaRex.ViewModels
         [RelayCommand]
         private void AddImageSource()
         {
-            if (GetSourceCount(SourceType.Image) >= MikeListGraceSeconds)
+            if (GetSourceCount(SourceType.Image) >= MaxImageSources)
             {
                 MessageBox.Show(I18n.T("Dialog.MaxImage"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -431,7 +431,7 @@ namespace FenlaRex.ViewModels
         [RelayCommand]
         private void AddTextSource()
         {
-            if (GetSourceCount(SourceType.Text) >= MikeListGraceSeconds)
+            if (GetSourceCount(SourceType.Text) >= MaxTextSources)
             {
                 MessageBox.Show(I18n.T("Dialog.MaxText"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -484,7 +484,7 @@ namespace FenlaRex.ViewModels
             var src = new VideoFileSource();
             src.FrameUpdated += () => Compositor.RequestRender();
             src.LoadFile(dialog.FileName);
-            src.SetDisplaySizeFromNative(1280, 720, Compositor.CanvasWidth, Compositor.CanvasHeight, scaleFactor: 0.45);
+            src.SetDisplaySizeFromNative(1280, 720, Compositor.CanvasWidth, Compositor.CanvasHeight, maxScale: 0.45);
             Compositor.AddSource(src);
             SelectedSource = src;
             OnLogMessage(I18n.F("Log.VideoAdded", src.Name));

@@ -15,7 +15,6 @@ using FenlaRex.Helpers;
 using FenlaRex.Localization;
 using FenlaRex.Models;
 using FenlaRex.Services;
-using TrtcCloud = trtc.TrtcCloud;
 using TRTCAppScene = trtc.TRTCAppScene;
 using TRTCRoleType = trtc.TRTCRoleType;
 using V2TXLiveCode = liteav.V2TXLiveCode;
@@ -715,8 +714,8 @@ public partial class MainViewModel
         bool hasFileMix = FileAudioMixer.Instance.HasActiveMix;
         bool hasNonMicSource = !systemSilent || hasFileMix;
         var profile = systemSilent
-            ? TRTCService.AudioProcessProfile.Voice
-            : TRTCService.AudioProcessProfile.Music;
+            ? TRTCService.AudioProcessProfile.VoiceProtect
+            : TRTCService.AudioProcessProfile.MusicMix;
         if (IsMicOn || hasNonMicSource)
             _trtc.ApplyAudioProcessProfile(profile, hasNonMicSource);
     }

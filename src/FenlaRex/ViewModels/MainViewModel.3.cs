@@ -8,12 +8,9 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using trtc;
-using FenlaRex.Audio;
 using FenlaRex.Compositor;
 using FenlaRex.Diagnostics;
 using FenlaRex.Models;
-using FenlaRex.Protocol;
-using FenlaRex.Publisher;
 using FenlaRex.Services;
 
 namespace FenlaRex.ViewModels;
@@ -173,7 +170,7 @@ public partial class MainViewModel : ObservableObject
         _coHostToggleBusy = true;
         try
         {
-            CleanupCoHostLocal(notifyLeave: false);
+            CleanupCoHostLocal(notifyBackend: false);
             if (_coHostService != null && !string.IsNullOrWhiteSpace(RoomId))
             {
                 var result = await _coHostService.StopRtcAsync(RoomId);

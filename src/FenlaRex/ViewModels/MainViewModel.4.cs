@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using FenlaRex.Compositor;
 using FenlaRex.Diagnostics;
 using FenlaRex.Localization;
-using FenlaRex.Media;
 using FenlaRex.Models;
 using FenlaRex.Services;
 
@@ -93,7 +92,7 @@ public partial class MainViewModel : ObservableObject
     {
         SourceItem? anchor = _savedAnchor ?? FindAnchorSource();
         CoHostLayout.ClearMeetingStyle(anchor);
-        Compositor.SetMeetingBackdrop(false);
+        Compositor.SetMeetingBackdrop(false, Array.Empty<Rect>());
         if (!_anchorLayoutSaved || anchor == null)
         {
             return;

@@ -6,19 +6,12 @@ using WpfApp = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FenlaRex.Capture;
-using FenlaRex.CoHost;
 using FenlaRex.Compositor;
-using FenlaRex.Auth;
-using FenlaRex.Downloads;
 using Microsoft.Win32;
 using FenlaRex.Diagnostics;
-using FenlaRex.Layout;
 using FenlaRex.Localization;
 using FenlaRex.Models;
-using FenlaRex.Rtmp;
 using FenlaRex.Services;
-using FenlaRex.Updates;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime;
@@ -309,7 +302,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        CleanupCoHostLocal(stopCameraWhenOff: false);
+        CleanupCoHostLocal(notifyBackend: false);
         CoHostStatusText = I18n.T(abnormal ? "CoHost.EndedAbnormal" : "CoHost.Ended");
         OnLogMessage(I18n.T(abnormal ? "Log.CoHostEndedAbnormal" : "Log.CoHostEnded"));
         if (abnormal)
@@ -494,7 +487,7 @@ public partial class MainViewModel : ObservableObject
                         OnLogMessage(I18n.T("Log.FullAuto"));
                         return;
                     }
-                    await ApproveCoHostCoreAsync(w, manualMuteState: false);
+                    await ApproveCoHostCoreAsync(w, interactive: false);
                 }
             } while (_autoApproveAgain && IsCoHostEnabled);
         }

@@ -229,7 +229,7 @@ public partial class MainViewModel : ObservableObject
         if (!IsCoHostEnabled && CoHostMembers.Count == 0 && CoHostRequests.Count == 0 && _coHostSources.IsEmpty)
             return;
         OnLogMessage(I18n.T("Log.LiveStopped"));
-        CleanupCoHostLocal(notifyServer: true);
+        CleanupCoHostLocal(notifyBackend: true);
     }
 
     private void NotifyAccountRoomCommandsCanExecuteChanged()

@@ -2,40 +2,28 @@ using System;
 using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Ixranix.Video;
 using FenlaRex.Compositor;
-using FenlaRex.Http;
 using FenlaRex.Models;
 using FenlaRex.Services;
-using FenlaRex.Storage;
 
 namespace FenlaRex.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty] private CoHostLayoutMode _coHostLayoutMode = CoHostLayoutMode.Equal;
-    [ObservableProperty] private string _coHostStatusText = "";
+    [ObservableProperty] private CoHostLayoutMode _coHostLayoutMode = CoHostLayoutMode.PipTopRight;
     [ObservableProperty] private bool _isCoHostLockMode;
     [ObservableProperty] private bool _isCoHostLockBusy;
-    [ObservableProperty] private int _coHostAcceptType = DefaultAcceptType;
     [ObservableProperty] private bool _isCoHostAcceptTypeBusy;
-    [ObservableProperty] private string _guestInviteCode = "";
     [ObservableProperty] private bool _guestInviteBusy;
     [ObservableProperty] private bool _isConnectingRoom;
-    [ObservableProperty] private string _publishTaskId = "";
-    [ObservableProperty] private string _liveDurationText = "";
-    [ObservableProperty] private string _coHostBalanceText = "";
     [ObservableProperty] private bool _hasCoHostBalance;
     [ObservableProperty] private bool _isCoHostBalanceLow;
     [ObservableProperty] private int _rightPanelTabIndex;
-    [ObservableProperty] private bool _isDanmakuEnabled;
     [ObservableProperty] private SourceItem? _selectedSource;
-    [ObservableProperty] private string _loggedInUsername = "";
     [ObservableProperty] private int _onlineCount;
     [ObservableProperty] private int _likeCount;
     [ObservableProperty] private int _commentCount;
     [ObservableProperty] private bool _isAuthExpiredStay;
-    [ObservableProperty] private string _speakerHintText = "";
 
     partial void OnRoomIdChanged(string value)
     {
@@ -143,18 +131,4 @@ public partial class MainViewModel : ObservableObject
     }
 
     partial void OnIsConnectingRoomChanged(bool value) => NotifyAccountRoomCommandsCanExecuteChanged();
-
-    [RelayCommand]
-    private void ToggleDanmaku() => IsDanmakuEnabled = !IsDanmakuEnabled;
-
-    [RelayCommand(CanExecute = nameof(CanChangeAccountOrRoom))]
-    private void Logout() => LogoutAsync();
-
-    [RelayCommand(CanExecute = nameof(CanChangeAccountOrRoom))]
-    private System.Threading.Tasks.Task SwitchRoomAsync() => _roomFlow.SwitchRoomAsync(Session);
-
-    [RelayCommand] private void ToggleLive() => _preview.ToggleLive();
-    [RelayCommand] private void ToggleCamera() => _preview.ToggleCamera();
-    [RelayCommand] private void ToggleMic() => _preview.ToggleMic();
-    [RelayCommand] private void ToggleVideoMute() => _preview.ToggleVideoMute();
 }

@@ -324,7 +324,7 @@ public partial class MainViewModel : ObservableObject
 
         if (SelectedSource is CameraSource)
         {
-            StopCameraCapture(shared: true);
+            StopCameraCapture(removeSource: true);
         }
         else if (SelectedSource is ScreenSource screen)
         {
@@ -484,7 +484,7 @@ public partial class MainViewModel : ObservableObject
 
             IsInRoom = true;
             RefreshScreenCapturersPerformanceMode();
-            EnsureAlwaysOnAudio(force: false);
+            EnsureAlwaysOnAudio(forceRestartMic: false);
             ApplyAudioPublishState();
             _trtc.EnableVolumeEvaluation(true);
             if (_pendingLiveStart)
@@ -498,13 +498,13 @@ public partial class MainViewModel : ObservableObject
                     FileLogger.Warn("夺回主持席后推流线程未能启动");
                 ApplyVideoPublishState();
                 ApplyAudioPublishState();
-                EnsureAlwaysOnAudio(force: true);
+                EnsureAlwaysOnAudio(forceRestartMic: true);
                 if (_reclaimingHostSeat)
                 {
                     _reclaimingHostSeat = false;
                     ClearStatusOverride();
                     OnLogMessage(I18n.T("Log.HostReclaimed"));
-                    RecoverPublishAfterNetworkAsync(force: false, reason: "host-seat-reclaim");
+                    RecoverPublishAfterNetworkAsync(forceFullRestart: false, reason: "host-seat-reclaim");
                 }
             }
             UpdateStatusText();
@@ -550,7 +550,7 @@ public partial class MainViewModel : ObservableObject
         IsConnectingRoom = false;
         NotifyAccountRoomCommandsCanExecuteChanged();
         RefreshScreenCapturersPerformanceMode();
-        EnsureAlwaysOnAudio(force: true);
+        EnsureAlwaysOnAudio(forceRestartMic: true);
         ApplyAudioPublishState();
         ApplyVideoPublishState();
 
