@@ -1,20 +1,46 @@
+using System.Linq;
 using System.Windows;
 using FenlaRex.Common;
 using FenlaRex.Diagnostics;
 using FenlaRex.Localization;
 using FenlaRex.Models;
+using FenlaRex.Services;
+using FenlaRex.ViewModels;
 
 namespace FenlaRex;
 
+/// <summary>
+/// 启动流程：日志 → 设置 → 语言 → 恢复登录态（探测 token）或登录 → 选直播间 → 主窗口。
+/// ShutdownMode 为 OnExplicitShutdown：用户关掉登录窗口时由这里结束进程。
+/// </summary>
 public partial class App : Application
 {
-    protected override void OnStartup(StartupEventArgs e)
+    private LoginWindow? _loginWindow;
+
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         FileLogger.Initialize();
         WpfHelper.EnsureComboBoxHandlers();
         AppSettings.Load();
+        // 必须早于任何窗口与 ViewModel：它们的字段初始化就会调用 I18n.T
         I18n.Initialize(AppSettings.Current.UiLanguage);
+        ApiAuth.SessionExpired += OnSessionExpired;
+
+        var saved = AppSettings.Current.ToUserSession();
+        if (saved != null)
+        {
+            // false：token 已失效；true 或 null（网络异常，按有效处理）：沿用保存的登录态
+            var valid = await new LiveRoomService().ProbeTokenAsync(saved.AppToken);
+            if (valid != false)
+            {
+                EnterSession(saved);
+                return;
+            }
+            FileLogger.Info("保存的登录态已失效，需重新登录");
+            AppSettings.Current.ClearSession();
+        }
+        ShowLogin();
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -22,4 +48,58 @@ public partial class App : Application
         FileLogger.Shutdown();
         base.OnExit(e);
     }
+
+    /// <summary>显示登录窗口；登录成功后进入会话，用户直接关掉窗口则退出程序。</summary>
+    private void ShowLogin()
+    {
+        var vm = new LoginViewModel();
+        var window = new LoginWindow(vm);
+        vm.LoginSucceeded += session =>
+        {
+            _loginWindow = null;
+            window.Close();
+            EnterSession(session);
+        };
+        window.Closed += (_, _) =>
+        {
+            if (_loginWindow == window) Shutdown();
+        };
+        _loginWindow = window;
+        window.Show();
+    }
+
+    /// <summary>已登录：记下当前会话，确定直播间（上次的房间，否则让用户选）。</summary>
+    private void EnterSession(UserSession session)
+    {
+        AppSession.Current = session;
+        var room = AppSettings.Current.ToLastLiveRoom();
+        if (room == null)
+        {
+            var picker = new RoomListWindow(session.AppToken);
+            room = picker.ShowDialog() == true ? picker.SelectedRoom : null;
+            // 选房期间登录失效，已退回登录界面
+            if (AppSession.Current != session) return;
+        }
+        OpenRoom(session, room);
+    }
+
+    /// <summary>会话与直播间已确定（room 可为空，开播前再选）：在这里打开主窗口 MainWindow(session, room)。</summary>
+    private void OpenRoom(UserSession session, LiveRoom? room)
+    {
+        FileLogger.Info($"进入直播间: {room?.RoomId ?? "(未选择)"}");
+        // 主窗口尚未接入构建：没有窗口可留，结束进程。
+        Shutdown();
+    }
+
+    /// <summary>接口返回 401（可能来自后台线程）：回到 UI 线程，清掉登录态并退回登录界面。</summary>
+    private void OnSessionExpired() => Dispatcher.BeginInvoke(() =>
+    {
+        if (_loginWindow != null) return;
+        FileLogger.Warn("登录已失效，退回登录界面");
+        AppSettings.Current.ClearSession();
+        AppSession.Current = null;
+        ShowLogin();
+        foreach (var window in Windows.OfType<Window>().Where(w => w != _loginWindow).ToList())
+            window.Close();
+    });
 }
