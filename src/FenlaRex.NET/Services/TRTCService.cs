@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using FenlaRex.Audio;
 using FenlaRex.Diagnostics;
 using trtc;
 
