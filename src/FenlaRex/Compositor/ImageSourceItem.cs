@@ -7,6 +7,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using OpenCvSharp;
 using FenlaRex.Diagnostics;
 using FenlaRex.Localization;
+using Rect = System.Windows.Rect;
+using Size = OpenCvSharp.Size;
 
 namespace FenlaRex.Compositor;
 
@@ -432,7 +434,7 @@ public partial class ImageSourceItem : SourceItem
             return full.Clone();
 
         GetCropPixels(full.Width, full.Height, cropL, cropT, cropR, cropB, out var cx, out var cy, out var cw, out var ch);
-        return new Mat(full, new Rect(cx, cy, cw, ch)).Clone();
+        return new Mat(full, new OpenCvSharp.Rect(cx, cy, cw, ch)).Clone();
     }
 
     private void GetCropPixels(int srcW, int srcH, out int x, out int y, out int w, out int h) =>

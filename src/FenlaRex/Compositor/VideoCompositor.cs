@@ -205,6 +205,31 @@ public class VideoCompositor
     }
 
     /// <summary>
+    /// 停止预览与推流线程，释放 I420 非托管缓冲与 OpenCV Mat。
+    /// 推流线程未退出时不释放（线程仍可能在写缓冲）。
+    /// </summary>
+    public void Dispose()
+    {
+        _isPushingToTrtc = false;
+        Stop();
+        if (!_pushLoopStopped.IsSet)
+        {
+            FileLogger.Warn("合成器释放: 推流线程仍未退出，跳过释放合成缓冲");
+            return;
+        }
+
+        if (_i420PtrA != 0) { Marshal.FreeHGlobal(_i420PtrA); _i420PtrA = 0; }
+        if (_i420PtrB != 0) { Marshal.FreeHGlobal(_i420PtrB); _i420PtrB = 0; }
+        _canvasMat?.Dispose();
+        _canvasMat = null;
+        _resizeMat?.Dispose();
+        _resizeMat = null;
+        _previewMat?.Dispose();
+        _previewMat = null;
+        _frameBuffers.Clear();
+    }
+
+    /// <summary>
     /// 设置用于自定义视频推流的 TRTC 实例。
     /// </summary>
     public void SetCloud(ITRTCCloud cloud)
