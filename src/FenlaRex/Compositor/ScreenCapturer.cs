@@ -169,7 +169,7 @@ public sealed class ScreenCapturer : IDisposable
                 catch (Exception ex)
                 {
                     if (FileLogger.WarnThrottled("screen-frame", "屏幕采集错误: " + ex.Message, 8000))
-                        Log?.Invoke(I18n.F("Log.CaptureError", ex.Message));
+                        Log?.Invoke(I18n.F("Log.ScreenCaptureError", ex.Message));
                 }
 
                 nextMs += _frameMs;
@@ -183,7 +183,7 @@ public sealed class ScreenCapturer : IDisposable
         catch (Exception ex)
         {
             FileLogger.Error("屏幕采集线程异常", ex);
-            Log?.Invoke(I18n.F("Log.CaptureFault", ex.Message));
+            Log?.Invoke(I18n.F("Log.ScreenCaptureFault", ex.Message));
         }
         finally
         {
