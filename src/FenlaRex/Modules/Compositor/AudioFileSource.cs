@@ -119,7 +119,7 @@ public partial class AudioFileSource : SourceItem, IMediaTransport
         {
             ReleasePlayer();
             var reader = new AudioFileReader(FilePath);
-            var pump = new FilePcmPump(_audioLock, _playGate, ShouldPlay, isMediaFile: true);
+            var pump = new FilePcmPump(_audioLock, _playGate, ShouldPlay, loop: true);
             pump.Volume = Volume;
             pump.SetStream(reader);
 
