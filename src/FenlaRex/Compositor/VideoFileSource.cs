@@ -255,6 +255,7 @@ public partial class VideoFileSource : SourceItem, IMediaTransport
         double frameSeconds = 1.0 / fps;
         double lastSync = 0;
         double lastFrameTime = -frameSeconds;
+        int dropped = 0;
         bool showNext = true;   // 首帧与跳转后的第一帧立即出画（暂停时也更新）
         bool anyFrameSinceRestart = false;
         try
@@ -302,9 +303,13 @@ public partial class VideoFileSource : SourceItem, IMediaTransport
                 double now = ClockSeconds();
                 if (!showNext)
                 {
-                    // 落后两帧以上：只解码不出画，追上时钟
-                    if (frameTime < now - 2 * frameSeconds)
+                    // 落后两帧以上：只解码不出画，追上时钟（连续最多丢 5 帧，解码跟不上时仍出画）
+                    if (frameTime < now - 2 * frameSeconds && dropped < 5)
+                    {
+                        dropped++;
                         continue;
+                    }
+                    dropped = 0;
                     while (_decoding && double.IsNaN(Volatile.Read(ref _seekRequest)) && frameTime > ClockSeconds())
                         Thread.Sleep(Math.Clamp((int)((frameTime - ClockSeconds()) * 1000), 1, 20));
                     if (!_decoding || !double.IsNaN(Volatile.Read(ref _seekRequest)))
