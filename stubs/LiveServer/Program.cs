@@ -10,5 +10,8 @@ var store = LiveStore.Load(AppContext.BaseDirectory);
 
 app.UseWebSockets();
 app.MapAccount(store);
+app.MapCoHost(store);
+app.MapWallet(store);
+app.MapDanmaku(store);
 
 app.Run();

@@ -1,0 +1,30 @@
+// 本文件替代直播平台服务端的计费 / 钱包接口（GET /srv/trxorder/getTotalAmount）。
+// 计费替身：一律按未付费应答（可用余额 rechargeSurplus = 0 分）；只有测试自己的调用（POST /stub/test/wallet）能设定别的余额。
+using System.Collections.Concurrent;
+
+namespace LiveServer;
+
+public static class WalletApi
+{
+    private static readonly ConcurrentDictionary<int, long> Balances = new();
+
+    /// <summary>用户可用余额（分）；未经测试设定时为 0。</summary>
+    public static long BalanceOf(int userId) => Balances.GetValueOrDefault(userId);
+
+    public static void MapWallet(this WebApplication app, LiveStore store)
+    {
+        app.MapGet("/srv/trxorder/getTotalAmount", (HttpRequest req) =>
+            store.UserByToken(req.Headers["appToken"]) is { } user
+                ? Results.Json(new { code = 0, msg = "", data = new { rechargeSurplus = BalanceOf(user.Id) } })
+                : Results.Json(new { code = 401, msg = "登录已失效，请重新登录" }, statusCode: 401));
+
+        // 仅供测试：为 appToken 对应的用户设定余额（分）。应用不调用此接口。
+        app.MapPost("/stub/test/wallet", (HttpRequest req, long amount) =>
+        {
+            if (store.UserByToken(req.Headers["appToken"]) is not { } user)
+                return Results.Json(new { code = 401, msg = "登录已失效，请重新登录" }, statusCode: 401);
+            Balances[user.Id] = amount;
+            return Results.Json(new { code = 0, msg = "" });
+        });
+    }
+}
