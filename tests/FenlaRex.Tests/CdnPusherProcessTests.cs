@@ -15,13 +15,16 @@ public class CdnPusherProcessTests
     private readonly BlockingCollection<(V2TXLiveCode Code, string Message)> _errors = new();
 
     // 子进程命令行 = 当前宿主（dotnet）+ 入口程序集；让入口程序集指向本测试程序集（其 Main 像 App 一样路由 --cdn-worker）
-    private CdnPusherProcess StartWorker()
+    private static T AsWorkerHost<T>(Func<T> start)
     {
         var previous = Assembly.GetEntryAssembly();
         Assembly.SetEntryAssembly(typeof(CdnPusherProcessTests).Assembly);
-        try { return new CdnPusherProcess((status, _) => _statuses.Add(status), (code, msg) => _errors.Add((code, msg)), _ => { }); }
+        try { return start(); }
         finally { Assembly.SetEntryAssembly(previous); }
     }
+
+    private CdnPusherProcess StartWorker() => AsWorkerHost(() =>
+        new CdnPusherProcess((status, _) => _statuses.Add(status), (code, msg) => _errors.Add((code, msg)), _ => { }));
 
     private V2TXLivePushStatus NextStatus()
     {
@@ -74,5 +77,35 @@ public class CdnPusherProcessTests
         var pcm = GCHandle.Alloc(new byte[4], GCHandleType.Pinned);
         try { Assert.Throws<IOException>(() => worker.QueueAudio(pcm.AddrOfPinnedObject(), 4, 48000, 2)); }
         finally { pcm.Free(); }
+    }
+
+    [Fact]
+    public void LocalCdnPusher_forwards_only_the_current_workers_status_tagged_with_its_generation()
+    {
+        using var pusher = new LocalCdnPusher();
+        var statuses = new BlockingCollection<(long Generation, V2TXLivePushStatus Status)>();
+        pusher.StatusChanged += (generation, status, _) => statuses.Add((generation, status));
+        const string url = "rtmp://127.0.0.1/live/room_20002";
+
+        Assert.Equal(0, AsWorkerHost(() => pusher.StartAsync(url).GetAwaiter().GetResult()));
+        Assert.True(pusher.IsPushing);
+        Assert.True(statuses.TryTake(out var first, 10000));
+        Assert.Equal((1L, V2TXLivePushStatus.V2TXLivePushStatusConnecting), first);
+
+        // 轻量重启：停掉的旧一代（其"已断开"不再转发），新一代代号加一
+        pusher.Stop();
+        Assert.False(pusher.IsPushing);
+        Assert.Equal("", pusher.Url);
+        Assert.Equal(0, AsWorkerHost(() => pusher.StartAsync(url).GetAwaiter().GetResult()));
+        Assert.Equal(url, pusher.Url);
+        Assert.True(statuses.TryTake(out var second, 10000));
+        Assert.Equal((2L, V2TXLivePushStatus.V2TXLivePushStatusConnecting), second);
+
+        var i420 = new byte[1920 * 1080 * 3 / 2];
+        var video = GCHandle.Alloc(i420, GCHandleType.Pinned);
+        try { pusher.OnComposedI420(video.AddrOfPinnedObject(), i420.Length, 1920, 1080, 40); }
+        finally { video.Free(); }
+        Assert.True(statuses.TryTake(out var third, 10000));
+        Assert.Equal((2L, V2TXLivePushStatus.V2TXLivePushStatusConnectSuccess), third);
     }
 }
