@@ -63,7 +63,8 @@ internal sealed partial class CdnPusherProcess
     {
         exitCode = 0;
         if (args.Length < 2 || args[0] != WorkerArgument) return false;
-        exitCode = RunWorker(args[1]);
+        try { exitCode = RunWorker(args[1]); }
+        catch (Exception) { exitCode = 1; } // 连不上父进程的管道（父进程已退出）：直接结束
         return true;
     }
 
