@@ -13,5 +13,6 @@ app.MapAccount(store);
 app.MapCoHost(store);
 app.MapWallet(store);
 app.MapDanmaku(store);
+app.MapPush(store);
 
 app.Run();
