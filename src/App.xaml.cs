@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows;
 using FenlaRex.Common;
 using FenlaRex.Diagnostics;
+using FenlaRex.Helpers;
 using FenlaRex.Localization;
 using FenlaRex.Models;
 using FenlaRex.Services;
@@ -16,11 +17,22 @@ namespace FenlaRex;
 public partial class App : Application
 {
     private LoginWindow? _loginWindow;
+    private SingleInstanceApp? _singleInstance;
 
     protected override async void OnStartup(StartupEventArgs e)
     {
         // CDN 推流子进程（--cdn-worker <pipe>）先于一切：不开窗口、不做单实例检查，管道关闭即退出
         if (Services.CdnPusherProcess.TryRunWorker(e.Args, out int workerExitCode)) { Shutdown(workerExitCode); return; }
+        // 单实例：已有实例在运行时唤醒它的窗口，本进程退出
+        _singleInstance = new SingleInstanceApp();
+        if (!_singleInstance.IsFirstInstance)
+        {
+            _singleInstance.SignalFirstInstance();
+            _singleInstance.Dispose();
+            _singleInstance = null;
+            Shutdown();
+            return;
+        }
         base.OnStartup(e);
         FileLogger.Initialize();
         WpfHelper.EnsureComboBoxHandlers();
@@ -47,6 +59,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        _singleInstance?.Dispose();
         FileLogger.Shutdown();
         base.OnExit(e);
     }
@@ -67,6 +80,10 @@ public partial class App : Application
             if (_loginWindow == window) Shutdown();
         };
         _loginWindow = window;
+        _singleInstance?.StartActivationListener(() => Dispatcher.BeginInvoke(() =>
+        {
+            if (_loginWindow == window) window.Activate();
+        }));
         window.Show();
     }
 
@@ -89,18 +106,54 @@ public partial class App : Application
     private void OpenRoom(UserSession session, LiveRoom? room)
     {
         FileLogger.Info($"进入直播间: {room?.RoomId ?? "(未选择)"}");
-        // 主窗口尚未接入构建：没有窗口可留，结束进程。
-        Shutdown();
+        var main = new MainWindow(session, room);
+        // 选房窗口、屏幕源选择窗口以 Application.MainWindow 为 Owner
+        MainWindow = main;
+        main.InitializeTrayAndActivation(_singleInstance!);
+        main.Show();
     }
 
-    /// <summary>接口返回 401（可能来自后台线程）：回到 UI 线程，清掉登录态并退回登录界面。</summary>
+    /// <summary>退出登录：保存并释放主窗口资源后关闭它，清掉登录态，回到登录界面。</summary>
+    public void LogoutAndShowLogin()
+    {
+        if (MainWindow is FenlaRex.MainWindow main)
+        {
+            main.PrepareForLogout();
+            main.Close();
+        }
+        AppSettings.Current.ClearSession();
+        AppSession.Current = null;
+        MainWindow = null;
+        ShowLogin();
+    }
+
+    /// <summary>系统设置保存后：按「允许窗口被采集」重新设置所有打开的窗口。</summary>
+    public void RefreshWindowCapturePolicy()
+    {
+        foreach (Window window in Windows)
+        {
+            if (AppSettings.Current.AllowWindowCapture)
+                WindowCaptureExclusion.AllowCapture(window);
+            else
+                WindowCaptureExclusion.ExcludeFromCapture(window);
+        }
+    }
+
+    /// <summary>
+    /// 接口返回 401（可能来自后台线程）：回到 UI 线程。直播进行中留在主窗口（停掉需登录的新操作），
+    /// 否则清掉登录态并退回登录界面。
+    /// </summary>
     private void OnSessionExpired() => Dispatcher.BeginInvoke(() =>
     {
         if (_loginWindow != null) return;
+        if (MainWindow is FenlaRex.MainWindow main && main.IsLiveSessionActive)
+        {
+            FileLogger.Warn("登录已失效，直播进行中：留在当前页面");
+            main.NotifyAuthExpiredStay();
+            return;
+        }
         FileLogger.Warn("登录已失效，退回登录界面");
-        AppSettings.Current.ClearSession();
-        AppSession.Current = null;
-        ShowLogin();
+        LogoutAndShowLogin();
         foreach (var window in Windows.OfType<Window>().Where(w => w != _loginWindow).ToList())
             window.Close();
     });
