@@ -610,7 +610,7 @@ public sealed class DanmakuService : IDisposable
 
     private async Task ReconnectLoopAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested && _subscribedRoomId != null)
+        while (!ct.IsCancellationRequested)
         {
             try { await Task.Delay(ReconnectDelayMs, ct); }
             catch { break; }
