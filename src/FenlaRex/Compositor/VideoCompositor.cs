@@ -227,6 +227,10 @@ public class VideoCompositor
         _previewMat?.Dispose();
         _previewMat = null;
         _frameBuffers.Clear();
+        // 各源自带的解码 / 文件音频线程随之停止（文件音频混音器是进程级单例，退出登录后不应再混入下一会话）
+        SourceItem[] sources;
+        lock (_sourcesLock) sources = _sources.ToArray();
+        foreach (var source in sources) source.Dispose();
     }
 
     /// <summary>
