@@ -31,6 +31,8 @@ public sealed class LiveServerFixture : IDisposable
         psi.ArgumentList.Add(dll);
         psi.ArgumentList.Add("--urls");
         psi.ArgumentList.Add($"http://127.0.0.1:{TestEnvironment.ServerPort}");
+        psi.ArgumentList.Add("--test-wallet");
+        psi.ArgumentList.Add("true");
         _server = Process.Start(psi)!;
         _server.OutputDataReceived += (_, _) => { };
         _server.ErrorDataReceived += (_, _) => { };

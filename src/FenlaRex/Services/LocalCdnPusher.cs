@@ -186,7 +186,7 @@ public sealed partial class LocalCdnPusher : IComposedFrameSink, IDisposable
         var samples = MemoryMarshal.Cast<byte, short>(pcm.AsSpan());
         int mic256 = 0, system256 = 0;
         ReadMixerGains(ref mic256, ref system256);
-        if (MicEnabled && mic is not null) mic.MixInto(samples, MixFrames, mic256);
+        if (MicEnabled && mic is not null) ReportMicPeak(mic.MixInto(samples, MixFrames, mic256));
         if (SystemEnabled && system is not null) system.MixInto(samples, MixFrames, system256);
         FileAudioMixer.Instance.MixIntoPcm(pcm, MixBytes, MixRate, MixChannels);
 
@@ -210,4 +210,7 @@ public sealed partial class LocalCdnPusher : IComposedFrameSink, IDisposable
 
     /// <summary>本地混音作为 TRTC 自定义音频上行（见 LocalCdnPusher.App.cs）。</summary>
     partial void SendToRoom(byte[] pcm, int length, ulong timestampMs);
+
+    /// <summary>本帧麦克风峰值送电平表（开播时 TRTC 麦克风已停，见 LocalCdnPusher.App.cs）。</summary>
+    partial void ReportMicPeak(int peak);
 }
