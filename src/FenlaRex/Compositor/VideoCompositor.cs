@@ -205,13 +205,17 @@ public class VideoCompositor
     }
 
     /// <summary>
-    /// 停止预览与推流线程，释放 I420 非托管缓冲与 OpenCV Mat。
-    /// 推流线程未退出时不释放（线程仍可能在写缓冲）。
+    /// 停止预览与推流线程，释放各源、I420 非托管缓冲与 OpenCV Mat。
+    /// 推流线程未退出时不释放缓冲（线程仍可能在写缓冲）。
     /// </summary>
     public void Dispose()
     {
         _isPushingToTrtc = false;
         Stop();
+        // 各源自带的解码 / 文件音频线程随之停止（文件音频混音器是进程级单例，退出登录后不应再混入下一会话）
+        SourceItem[] sources;
+        lock (_sourcesLock) sources = _sources.ToArray();
+        foreach (var source in sources) source.Dispose();
         if (!_pushLoopStopped.IsSet)
         {
             FileLogger.Warn("合成器释放: 推流线程仍未退出，跳过释放合成缓冲");
@@ -227,10 +231,6 @@ public class VideoCompositor
         _previewMat?.Dispose();
         _previewMat = null;
         _frameBuffers.Clear();
-        // 各源自带的解码 / 文件音频线程随之停止（文件音频混音器是进程级单例，退出登录后不应再混入下一会话）
-        SourceItem[] sources;
-        lock (_sourcesLock) sources = _sources.ToArray();
-        foreach (var source in sources) source.Dispose();
     }
 
     /// <summary>
