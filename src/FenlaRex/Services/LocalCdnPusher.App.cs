@@ -1,7 +1,4 @@
-using System.Windows;
-using System.Windows.Threading;
 using FenlaRex.Compositor;
-using FenlaRex.Helpers;
 
 namespace FenlaRex.Services;
 
@@ -19,18 +16,6 @@ public sealed partial class LocalCdnPusher
         if (MixerLevels is not { } levels) return;
         mic256 = levels.MicMuted ? 0 : Gain256(levels.MicVolume);
         system256 = levels.ScreenAudioMuted ? 0 : Gain256(levels.ScreenAudioVolume);
-    }
-
-    private long _lastMicLevelTick;
-
-    partial void ReportMicPeak(int peak)
-    {
-        if (MixerLevels is not { } levels) return;
-        var now = Environment.TickCount64;
-        if (now - _lastMicLevelTick < 80) return; // 与 MicRawAudioLevel 同一节流
-        _lastMicLevelTick = now;
-        var level = (uint)Math.Round(AudioLevelHelper.PeakToPercent(peak));
-        Application.Current?.Dispatcher.BeginInvoke(() => levels.SetMicLevel(level), DispatcherPriority.Background);
     }
 
     partial void SendToRoom(byte[] pcm, int length, ulong timestampMs) =>

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using FenlaRex.Compositor;
 using FenlaRex.Diagnostics;
+using FenlaRex.Helpers;
 using liteav;
 using trtc;
 
@@ -34,6 +35,8 @@ public sealed partial class LocalCdnPusher : IComposedFrameSink, IDisposable
 
     public event Action<long, V2TXLivePushStatus, string>? StatusChanged;
     public event Action<long, V2TXLiveCode, string>? ErrorOccurred;
+    /// <summary>每次混音的麦克风峰值 [0, 100]（开播时 TRTC 麦克风已停，电平表取自这里）。</summary>
+    public event Action<double>? MicLevel;
 
     public long WorkerGeneration => Interlocked.Read(ref _generation);
     public string Url { get; private set; } = "";
@@ -186,13 +189,13 @@ public sealed partial class LocalCdnPusher : IComposedFrameSink, IDisposable
         var samples = MemoryMarshal.Cast<byte, short>(pcm.AsSpan());
         int mic256 = 0, system256 = 0;
         ReadMixerGains(ref mic256, ref system256);
-        if (MicEnabled && mic is not null) ReportMicPeak(mic.MixInto(samples, MixFrames, mic256));
+        if (MicEnabled && mic is not null) MicLevel?.Invoke(AudioLevelHelper.PeakToPercent(mic.MixInto(samples, MixFrames, mic256)));
         if (SystemEnabled && system is not null) system.MixInto(samples, MixFrames, system256);
         FileAudioMixer.Instance.MixIntoPcm(pcm, MixBytes, MixRate, MixChannels);
 
         SendToRoom(pcm, MixBytes, timestampMs);
         if (Environment.TickCount64 - Interlocked.Read(ref _hostPcmTick) > HostPcmStaleMs)
-            QueueCdnAudio((byte[])pcm.Clone(), MixBytes, MixRate, MixChannels);
+            QueueCdnAudio(pcm, MixBytes, MixRate, MixChannels); // 送入时即复制，下一帧才清空
     }
 
     private void QueueCdnAudio(byte[] pcm, int length, int rate, int channels)
@@ -210,7 +213,4 @@ public sealed partial class LocalCdnPusher : IComposedFrameSink, IDisposable
 
     /// <summary>本地混音作为 TRTC 自定义音频上行（见 LocalCdnPusher.App.cs）。</summary>
     partial void SendToRoom(byte[] pcm, int length, ulong timestampMs);
-
-    /// <summary>本帧麦克风峰值送电平表（开播时 TRTC 麦克风已停，见 LocalCdnPusher.App.cs）。</summary>
-    partial void ReportMicPeak(int peak);
 }

@@ -161,7 +161,7 @@ public partial class MainViewModel : ObservableObject
         if (!string.IsNullOrEmpty(_appToken))
             _coHostService = new CoHostService(_appToken);
 
-        _audioLevelMonitor.MicRawAudioLevel += level =>
+        Action<double> onMicLevel = level =>
         {
             var now = Environment.TickCount64;
             if (now - _lastMicLevelUiTick < 80)
@@ -169,6 +169,8 @@ public partial class MainViewModel : ObservableObject
             _lastMicLevelUiTick = now;
             _dispatcher.BeginInvoke(() => AudioMixer.SetMicLevel((uint)Math.Round(level)), DispatcherPriority.Background);
         };
+        _audioLevelMonitor.MicRawAudioLevel += onMicLevel;
+        _localCdn.MicLevel += onMicLevel; // 开播时 TRTC 麦克风已停，电平取自本地混音
         _systemAudioLevelCapture = new SystemAudioLevelCapture(level =>
         {
             var now = Environment.TickCount64;
