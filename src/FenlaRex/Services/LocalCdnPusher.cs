@@ -26,6 +26,7 @@ public sealed partial class LocalCdnPusher : IComposedFrameSink, IDisposable
     private readonly object _sync = new();
     private CdnPusherProcess? _worker;
     private long _generation;
+    private long _stoppedGeneration; // Stop 时的代号：启动中的那一代被停掉后不再接管
     private volatile bool _videoPaused;
     private long _hostPcmTick;
 
@@ -66,7 +67,16 @@ public sealed partial class LocalCdnPusher : IComposedFrameSink, IDisposable
             return (int)V2TXLiveCode.V2TXLIVE_ERROR_FAILED;
         }
 
-        lock (_sync) _worker = worker;
+        lock (_sync)
+        {
+            if (_stoppedGeneration == generation)
+            {
+                FileLogger.Warn($"本机 RTMP 启动中已被停止 generation={generation}");
+                worker.Dispose();
+                return (int)V2TXLiveCode.V2TXLIVE_ERROR_FAILED;
+            }
+            _worker = worker;
+        }
         int code;
         try
         {
@@ -100,6 +110,7 @@ public sealed partial class LocalCdnPusher : IComposedFrameSink, IDisposable
             worker = _worker;
             _worker = null;
             Url = "";
+            _stoppedGeneration = WorkerGeneration;
         }
         if (worker is null) return;
         try { worker.Stop(); } catch (Exception ex) { FileLogger.Warn("RTMP 编码子进程停止推流失败: " + ex.Message); }
