@@ -14,18 +14,14 @@ public partial class RoomListWindow : Window
 
     private readonly RoomListViewModel _vm;
 
-    public LiveRoom? SelectedRoom { get; private set; }
+    public LiveRoom? SelectedRoom => _vm.ConfirmedRoom;
 
     public RoomListWindow(string appToken)
     {
         _vm = new RoomListViewModel(appToken);
         InitializeComponent();
         DataContext = _vm;
-        _vm.RequestClose += () =>
-        {
-            SelectedRoom = _vm.ConfirmedRoom;
-            DialogResult = true;
-        };
+        _vm.RequestClose += () => DialogResult = true;
         Closed += (_, _) => _vm.DetachLocale();
     }
 

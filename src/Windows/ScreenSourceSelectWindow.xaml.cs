@@ -13,7 +13,7 @@ public partial class ScreenSourceSelectWindow : Window
     /// <summary>列表的一项；TRTCScreenCaptureSourceInfo 是字段结构体，WPF 绑定不到字段，故包一层。</summary>
     private sealed record Entry(TRTCScreenCaptureSourceInfo Info, string Label);
 
-    public bool IsConfirmed { get; private set; }
+    public bool IsConfirmed => DialogResult == true;
 
     public TRTCScreenCaptureSourceInfo SelectedSource { get; private set; }
 
@@ -47,7 +47,6 @@ public partial class ScreenSourceSelectWindow : Window
     {
         if (lstSources.SelectedItem is not Entry entry) return;
         SelectedSource = entry.Info;
-        IsConfirmed = true;
         DialogResult = true;
     }
 }

@@ -75,7 +75,7 @@ sealed class MicAudioProcessor
         _gateTarget = _open ? 1.0 : ClosedGain;
 
         // AGC 只在人声块上调整，静音段不拉高底噪
-        if (!_open || rms < OpenThreshold) return;
+        if (rms < OpenThreshold) return;
         double desired = Math.Clamp(AgcTargetRms / rms, AgcMinGain, AgcMaxGain);
         double rate = desired < AgcGain ? AgcDownRate : AgcUpRate;
         AgcGain += (desired - AgcGain) * rate;
