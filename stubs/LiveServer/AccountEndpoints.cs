@@ -1,4 +1,6 @@
 // 替身：代替直播平台服务端的登录（/srv/user/loginByApp）与主播直播间列表（/srv/activity/activityListOfApp）。
+using static LiveServer.Reply;
+
 namespace LiveServer;
 
 public static class AccountEndpoints
@@ -11,30 +13,25 @@ public static class AccountEndpoints
         {
             var user = store.CheckCredentials(body.Username, body.Password);
             if (user == null)
-                return Results.Json(new { code = 1001, msg = "账号或密码错误" });
+                return Fail(1001, "账号或密码错误");
 
-            return Results.Json(new
+            return Ok(new
             {
-                code = 0,
-                msg = "",
-                data = new
-                {
-                    id = user.Id,
-                    username = user.Username,
-                    nickname = user.Nickname,
-                    appToken = store.IssueToken(user),
-                    avatarUrl = user.AvatarUrl,
-                    uuid = user.Uuid
-                }
+                id = user.Id,
+                username = user.Username,
+                nickname = user.Nickname,
+                appToken = store.IssueToken(user),
+                avatarUrl = user.AvatarUrl,
+                uuid = user.Uuid
             });
         });
 
         // range：0 全部，1 未结束（未开播与直播中），2 已结束。只列出当前主播自己的直播间。
         app.MapGet("/srv/activity/activityListOfApp", (HttpRequest request, int range, int pageNum, int pageSize, string? title) =>
         {
-            var user = store.UserByToken(request.Headers["appToken"]);
+            var user = store.UserOf(request);
             if (user == null)
-                return Results.Json(new { code = 401, msg = "登录已失效，请重新登录" }, statusCode: StatusCodes.Status401Unauthorized);
+                return Unauthorized;
 
             var matched = store.Rooms
                 .Where(r => r.OwnerId == user.Id)
@@ -56,12 +53,7 @@ public static class AccountEndpoints
                 activityStatistics = new { participantsNum = r.ParticipantsNum, onlineNum = r.OnlineNum }
             });
 
-            return Results.Json(new
-            {
-                code = 0,
-                msg = "",
-                data = new { list, pageNum, pageSize, total = matched.Count, pages, hasNextPage = pageNum < pages }
-            });
+            return Ok(new { list, pageNum, pageSize, total = matched.Count, pages, hasNextPage = pageNum < pages });
         });
     }
 }

@@ -1,8 +1,9 @@
 // 本文件替代直播平台服务端的连麦接口（/srv/rtc/…）：每个直播间在内存中保存连麦状态
-// （锁定、接收类型、等候模式、是否开启、嘉宾密码、等候 / 麦上 / 拒绝名单、静音、心跳），
+// （锁定、接收类型、等候模式、是否开启、嘉宾密码、等候 / 麦上 / 拒绝名单、静音），
 // 经 HTTP 做出的状态变化以 RTC 事件推到弹幕 WebSocket（DanmakuHub）。
 // 观众 / 嘉宾的连麦动作经 POST /stub/audience/{roomId}/rtc/{action} 进入（request / cancel / video / nickname）。
 using System.Collections.Concurrent;
+using static LiveServer.Reply;
 
 namespace LiveServer;
 
@@ -24,7 +25,6 @@ public static class CoHostApi
         public int AcceptType = 3; // 1 嘉宾 2 观众 3 全部
         public string Password = NewPassword();
         public readonly List<RtcUser> Waiting = new(), Mike = new(), Forbidden = new();
-        public readonly Dictionary<string, DateTime> Heartbeats = new();
     }
 
     public sealed record ConfigBody(bool? LockMode, int? AcceptType, bool? WaitingMode);
@@ -71,7 +71,6 @@ public static class CoHostApi
             r.IsStart = false;
             r.Waiting.Clear();
             r.Mike.Clear();
-            r.Heartbeats.Clear();
             events.Add(("END", new { isAbnormalEnd = false }));
             return Ok(null);
         }));
@@ -107,7 +106,6 @@ public static class CoHostApi
             {
                 if (Find(r.Mike, targetId) is not { IsAdmin: false } u) return Fail(1, "该用户不在麦上");
                 r.Mike.Remove(u);
-                r.Heartbeats.Remove(u.Id);
                 events.Add(("ENTER_RTC", new { userId = u.Id, nickname = u.Nickname, role = u.Role, isEnter = false }));
             }
             return Ok(null);
@@ -118,7 +116,6 @@ public static class CoHostApi
         {
             if (userId == RtcUserId(user)) return Fail(1, "不能移除主播");
             var u = Take(r.Waiting, userId) ?? Take(r.Mike, userId) ?? new RtcUser { Id = userId };
-            r.Heartbeats.Remove(userId);
             if (Find(r.Forbidden, userId) is null) r.Forbidden.Add(u);
             events.Add(("FORBID_RTC", new { userId, isForbid = true }));
             return Ok(null);
@@ -146,7 +143,6 @@ public static class CoHostApi
         {
             if (!r.IsStart) return Fail(1, "连麦未开启");
             if (Find(r.Mike, targetId) is null) return Fail(1, "该用户不在麦上");
-            r.Heartbeats[targetId] = DateTime.UtcNow;
             var surplus = WalletApi.BalanceOf(user.Id);
             if (surplus <= 3000) events.Add(("NSF", new { surplus }));
             return Ok(null);
@@ -189,7 +185,6 @@ public static class CoHostApi
                 else if (Find(r.Mike, a.UserId) is { IsAdmin: false } m)
                 {
                     r.Mike.Remove(m);
-                    r.Heartbeats.Remove(m.Id);
                     events.Add(("ENTER_RTC", new { userId = m.Id, nickname = m.Nickname, role = m.Role, isEnter = false }));
                 }
                 else return Fail(1, "未在连麦中");
@@ -211,11 +206,10 @@ public static class CoHostApi
     /// <summary>鉴权（appToken）、直播间、主播权限校验后在该房间的连麦状态上执行 handler，再推送其产生的 RTC 事件。</summary>
     private static async Task<IResult> Handle(LiveStore store, HttpRequest req, string activityId, bool adminOnly, Handler handler)
     {
-        if (store.UserByToken(req.Headers["appToken"]) is not { } user)
-            return Results.Json(new { code = 401, msg = "登录已失效，请重新登录" }, statusCode: 401);
+        if (store.UserOf(req) is not { } user) return Unauthorized;
         if (!int.TryParse(activityId, out var roomId) || store.FindRoom(roomId) is not { } room)
             return Fail(404, "直播间不存在");
-        var isAdmin = IsHost(user, room);
+        var isAdmin = room.OwnerId == user.Id;
         if (adminOnly && !isAdmin) return Fail(403, "无权管理该直播间的连麦");
         var r = Rooms.GetOrAdd(roomId, _ => new RtcRoom());
         var events = new List<(string Op, object Data)>();
@@ -231,10 +225,8 @@ public static class CoHostApi
             await DanmakuHub.PushRtcAsync(roomId.ToString(), op, data);
     }
 
-    private static bool IsHost(User user, Room room) => room.OwnerId == user.Id;
-
     /// <summary>主播在 RTC 房间里的账号：用户数字 ID + "_win"（Windows 端）。</summary>
-    private static string RtcUserId(User user) => user.Id + "_win";
+    public static string RtcUserId(User user) => user.Id + "_win";
 
     private static string NewPassword() => Random.Shared.Next(100000, 1000000).ToString();
 
@@ -247,6 +239,4 @@ public static class CoHostApi
         return u;
     }
 
-    private static IResult Ok(object? data) => Results.Json(new { code = 0, msg = "", data });
-    private static IResult Fail(int code, string msg) => Results.Json(new { code, msg });
 }

@@ -8,6 +8,7 @@ using System.IO.Compression;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using static LiveServer.Reply;
 
 namespace LiveServer;
 
@@ -73,7 +74,7 @@ public static class DanmakuHub
         // 观众侧动作（替身入口，应用本身不调用）
         app.MapPost("/stub/audience/{roomId:int}/{action}", async (int roomId, string action, AudienceAction a) =>
         {
-            if (store.FindRoom(roomId) is not { } room) return Results.Json(new { code = 404, msg = "直播间不存在" });
+            if (store.FindRoom(roomId) is not { } room) return Fail(404, "直播间不存在");
             var rid = roomId.ToString();
             var c = Counters.GetOrAdd(rid, _ => new RoomCounters());
             var nick = a.Nickname ?? "";
@@ -99,7 +100,7 @@ public static class DanmakuHub
                     await PushAsync(rid, new { businessType = "LIKE", operateType = "LIKE", data = new { userId = a.UserId, nickname = nick, content = "点赞" } });
                     break;
                 default:
-                    return Results.Json(new { code = 400, msg = "未知动作" });
+                    return Fail(400, "未知动作");
             }
             object stats;
             lock (c) stats = new { onlineNum = room.OnlineNum + c.Viewers.Count, likeNum = c.Likes, commentNum = c.Comments, shareNum = 0, participantsNum = room.ParticipantsNum + c.Enters, inviteNum = 0 };

@@ -67,8 +67,17 @@ public sealed class LiveStore
         return token;
     }
 
-    public User? UserByToken(string? appToken) =>
-        !string.IsNullOrEmpty(appToken) && _tokens.TryGetValue(appToken, out var user) ? user : null;
+    /// <summary>请求头 appToken 对应的用户；未登录或已失效为 null。</summary>
+    public User? UserOf(HttpRequest request) =>
+        request.Headers["appToken"].ToString() is { Length: > 0 } appToken && _tokens.TryGetValue(appToken, out var user) ? user : null;
 
     public Room? FindRoom(int id) => Rooms.FirstOrDefault(r => r.Id == id);
+}
+
+/// <summary>平台接口的应答外壳 {code, msg, data}；登录失效另以 HTTP 401 应答。</summary>
+public static class Reply
+{
+    public static IResult Unauthorized => Results.Json(new { code = 401, msg = "登录已失效，请重新登录" }, statusCode: StatusCodes.Status401Unauthorized);
+    public static IResult Ok(object? data) => Results.Json(new { code = 0, msg = "", data });
+    public static IResult Fail(int code, string msg) => Results.Json(new { code, msg });
 }

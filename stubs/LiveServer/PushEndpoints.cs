@@ -1,7 +1,9 @@
 // 替身：代替直播平台服务端的开播接口——TRTC 进房凭证（/srv/rtc/getUserSig）与 RTMP 推流地址（/srv/rtc/getStreamingUrl）。
 // 凭证与推流密钥用本进程启动时生成的服务端密钥做 HMAC-SHA256；推流地址指向本机（rtmp://127.0.0.1/live/...）。
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
+using static LiveServer.Reply;
 
 namespace LiveServer;
 
@@ -18,15 +20,10 @@ public static class PushEndpoints
         app.MapGet("/srv/rtc/getUserSig/{roomId:int}", (HttpRequest request, int roomId, string? clientType) =>
             OwnedRoom(store, request, roomId, (user, room) =>
             {
-                var userId = clientType == "win" ? $"{user.Id}_win" : user.Id.ToString();
+                var userId = clientType == "win" ? CoHostApi.RtcUserId(user) : user.Id.ToString();
                 var expire = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + SigValidSeconds;
                 var userSig = UserSig(userId, room.Id, expire);
-                return Results.Json(new
-                {
-                    code = 0,
-                    msg = "",
-                    data = new { userId, userSig, userSigWin = userSig, sdkAppId = SdkAppId, streamId = $"{SdkAppId}_{room.Id}_{userId}_main" }
-                });
+                return Ok(new { userId, userSig, userSigWin = userSig, sdkAppId = SdkAppId, streamId = $"{SdkAppId}_{room.Id}_{userId}_main" });
             }));
 
         app.MapGet("/srv/rtc/getStreamingUrl/{roomId:int}", (HttpRequest request, int roomId) =>
@@ -34,13 +31,8 @@ public static class PushEndpoints
             {
                 var stream = $"room_{room.Id}";
                 var txTime = (DateTimeOffset.UtcNow.ToUnixTimeSeconds() + SigValidSeconds).ToString("X");
-                var txSecret = Convert.ToHexString(Hmac(stream + txTime)).ToLowerInvariant()[..32];
-                return Results.Json(new
-                {
-                    code = 0,
-                    msg = "",
-                    data = new { streamingUrl = $"rtmp://127.0.0.1/live/{stream}?txSecret={txSecret}&txTime={txTime}" }
-                });
+                var txSecret = Convert.ToHexStringLower(Hmac(stream + txTime), 0, 16);
+                return Ok(new { streamingUrl = $"rtmp://127.0.0.1/live/{stream}?txSecret={txSecret}&txTime={txTime}" });
             }));
     }
 
@@ -51,8 +43,7 @@ public static class PushEndpoints
     private static string UserSig(string userId, int roomId, long expire)
     {
         var sig = Convert.ToBase64String(Hmac($"{SdkAppId}\n{userId}\n{roomId}\n{expire}"));
-        var json = System.Text.Json.JsonSerializer.Serialize(new { ver = "2.0", sdkAppId = SdkAppId, userId, roomId, expire, sig });
-        return Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return Base64Url.EncodeToString(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { ver = "2.0", sdkAppId = SdkAppId, userId, roomId, expire, sig }));
     }
 
     private static byte[] Hmac(string text) => HMACSHA256.HashData(ServerSecret, Encoding.UTF8.GetBytes(text));
@@ -60,12 +51,11 @@ public static class PushEndpoints
     // 登录态与直播间归属：未登录 401，直播间不存在或不属于当前主播时按业务错误返回
     private static IResult OwnedRoom(LiveStore store, HttpRequest request, int roomId, Func<User, Room, IResult> ok)
     {
-        var user = store.UserByToken(request.Headers["appToken"]);
-        if (user == null)
-            return Results.Json(new { code = 401, msg = "登录已失效，请重新登录" }, statusCode: StatusCodes.Status401Unauthorized);
+        var user = store.UserOf(request);
+        if (user == null) return Unauthorized;
         var room = store.FindRoom(roomId);
-        if (room == null) return Results.Json(new { code = 404, msg = "直播间不存在" });
-        if (room.OwnerId != user.Id) return Results.Json(new { code = 403, msg = "无权在该直播间开播" });
+        if (room == null) return Fail(404, "直播间不存在");
+        if (room.OwnerId != user.Id) return Fail(403, "无权在该直播间开播");
         return ok(user, room);
     }
 }

@@ -17,7 +17,7 @@ public sealed class ITRTCCloud
     // SDK 回调线程：所有回调按调用顺序串行执行，且不在调用方线程上
     private Task _callbackTail = Task.CompletedTask;
     private readonly ITXDeviceManager _deviceManager = new();
-    private readonly Dictionary<string, string> _publishTasks = new();
+    private readonly HashSet<string> _publishTasks = new();
     private readonly HashSet<TRTCVideoStreamType> _customVideoStreams = new();
     private readonly HashSet<string> _warned = new();
     private bool _customAudio;
@@ -185,18 +185,14 @@ public sealed class ITRTCCloud
     public void startPublishMediaStream(ref TRTCPublishTarget target, ref TRTCStreamEncoderParam param, ref TRTCStreamMixingConfig config)
     {
         var taskId = Guid.NewGuid().ToString("N");
-        lock (_sync) _publishTasks[taskId] = FirstUrl(target);
+        lock (_sync) _publishTasks.Add(taskId);
         Post(cb => cb.onStartPublishMediaStream(taskId, 0, "", ""));
     }
 
     public void updatePublishMediaStream(string taskId, ref TRTCPublishTarget target, ref TRTCStreamEncoderParam param, ref TRTCStreamMixingConfig config)
     {
         bool known;
-        lock (_sync)
-        {
-            known = _publishTasks.ContainsKey(taskId);
-            if (known) _publishTasks[taskId] = FirstUrl(target);
-        }
+        lock (_sync) known = _publishTasks.Contains(taskId);
         Post(cb => cb.onUpdatePublishMediaStream(taskId, known ? 0 : -1, known ? "" : "未知的 taskId", ""));
     }
 
@@ -206,16 +202,13 @@ public sealed class ITRTCCloud
         string[] stopped;
         lock (_sync)
         {
-            stopped = string.IsNullOrEmpty(taskId) ? _publishTasks.Keys.ToArray()
-                : _publishTasks.ContainsKey(taskId) ? new[] { taskId } : Array.Empty<string>();
+            stopped = string.IsNullOrEmpty(taskId) ? _publishTasks.ToArray()
+                : _publishTasks.Contains(taskId) ? new[] { taskId } : Array.Empty<string>();
             foreach (var id in stopped) _publishTasks.Remove(id);
         }
         foreach (var id in stopped)
             Post(cb => cb.onStopPublishMediaStream(id, 0, "", ""));
     }
-
-    private static string FirstUrl(TRTCPublishTarget target)
-        => target.cdnUrlList is { Length: > 0 } list ? list[0].rtmpUrl ?? "" : "";
 
     // ==================== 内部 ====================
 
