@@ -14,13 +14,6 @@ public class CoHostTests
 {
     private static readonly HttpClient Http = new();
 
-    private static async Task<string> LoginAsync()
-    {
-        var (success, session, message) = await new AuthService().LoginAsync("demo", "demo123");
-        Assert.True(success, message);
-        return session!.AppToken;
-    }
-
     /// <summary>替身的观众入口 / 测试入口（应用不调用）。</summary>
     private static async Task StubPostAsync(string path, object? body = null, string? token = null)
     {
@@ -32,7 +25,7 @@ public class CoHostTests
     [Fact]
     public async Task ConfigIsWrittenAndReadBack()
     {
-        var svc = new CoHostService(await LoginAsync());
+        var svc = new CoHostService(await LiveServerFixture.LoginAsync());
         Assert.Equal("", await svc.SetLockModeAsync("20002", true));
         Assert.Equal("", await svc.SetAcceptTypeAsync("20002", 1));
 
@@ -51,7 +44,7 @@ public class CoHostTests
     [Fact]
     public async Task PasswordIsRenewedAndThenReadBack()
     {
-        var svc = new CoHostService(await LoginAsync());
+        var svc = new CoHostService(await LiveServerFixture.LoginAsync());
         var (ok, _, first) = await svc.GetPasswordAsync("20002");
         Assert.True(ok);
         Assert.NotEmpty(first);
@@ -65,11 +58,12 @@ public class CoHostTests
     [Fact]
     public async Task RequestMovesFromWaitingToMikeAndOff()
     {
-        var token = await LoginAsync();
+        var token = await LiveServerFixture.LoginAsync();
         var svc = new CoHostService(token);
         // 未付费（余额 0）时开启被拒
         Assert.Contains("余额不足", await svc.StartRtcAsync("20001"));
         await StubPostAsync("/stub/test/wallet?amount=10000", token: token);
+        Assert.Equal((true, 10000L, ""), await new WalletService().GetRechargeSurplusAsync(token));
         try
         {
             Assert.Equal("", await svc.StartRtcAsync("20001"));
@@ -97,7 +91,7 @@ public class CoHostTests
     [Fact]
     public async Task BanAndItsUndo()
     {
-        var svc = new CoHostService(await LoginAsync());
+        var svc = new CoHostService(await LiveServerFixture.LoginAsync());
         Assert.Equal("", await svc.RemoveUserAsync("20003", "30002"));
         Assert.Equal("30002", Assert.Single((await svc.GetForbidUsersAsync("20003")).List).UserId);
 
@@ -109,29 +103,18 @@ public class CoHostTests
     [Fact]
     public async Task ExpiredTokenReportsExpiryAndSendsBackToLogin()
     {
-        var expired = 0;
-        void OnExpired() => expired++;
-        ApiAuth.Reset();
-        ApiAuth.SessionExpired += OnExpired;
-        try
-        {
-            var (ok, msg, cfg) = await new CoHostService("no-such-token").GetConfigAsync("20001");
-            Assert.False(ok);
-            Assert.Null(cfg);
-            Assert.True(ApiAuth.IsExpiredMessage(msg));
-            Assert.Equal(1, expired);
-        }
-        finally
-        {
-            ApiAuth.SessionExpired -= OnExpired;
-            ApiAuth.Reset();
-        }
+        using var expired = new SessionExpiryCounter();
+        var (ok, msg, cfg) = await new CoHostService("no-such-token").GetConfigAsync("20001");
+        Assert.False(ok);
+        Assert.Null(cfg);
+        Assert.True(ApiAuth.IsExpiredMessage(msg));
+        Assert.Equal(1, expired.Count);
     }
 
     [Fact]
     public async Task WalletAnswersUnpaid()
     {
-        Assert.Equal((true, 0L, ""), await new WalletService().GetRechargeSurplusAsync(await LoginAsync()));
+        Assert.Equal((true, 0L, ""), await new WalletService().GetRechargeSurplusAsync(await LiveServerFixture.LoginAsync()));
     }
 
     [Fact]

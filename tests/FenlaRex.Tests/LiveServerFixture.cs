@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Sockets;
+using FenlaRex.Services;
 using Xunit;
 
 namespace FenlaRex.Tests;
@@ -34,8 +35,6 @@ public sealed class LiveServerFixture : IDisposable
         psi.ArgumentList.Add("--test-wallet");
         psi.ArgumentList.Add("true");
         _server = Process.Start(psi)!;
-        _server.OutputDataReceived += (_, _) => { };
-        _server.ErrorDataReceived += (_, _) => { };
         _server.BeginOutputReadLine();
         _server.BeginErrorReadLine();
 
@@ -69,6 +68,34 @@ public sealed class LiveServerFixture : IDisposable
     }
 
     public void Dispose() => Stop();
+
+    /// <summary>经应用的 AuthService 登录替身，返回 appToken。</summary>
+    public static async Task<string> LoginAsync(string user = "demo", string password = "demo123")
+    {
+        var (success, session, message) = await new AuthService().LoginAsync(user, password);
+        Assert.True(success, message);
+        return session!.AppToken;
+    }
+}
+
+/// <summary>统计 ApiAuth.SessionExpired 的触发次数；开始与结束时各 Reset 一次。</summary>
+internal sealed class SessionExpiryCounter : IDisposable
+{
+    public int Count { get; private set; }
+
+    public SessionExpiryCounter()
+    {
+        ApiAuth.Reset();
+        ApiAuth.SessionExpired += OnExpired;
+    }
+
+    private void OnExpired() => Count++;
+
+    public void Dispose()
+    {
+        ApiAuth.SessionExpired -= OnExpired;
+        ApiAuth.Reset();
+    }
 }
 
 [CollectionDefinition("LiveServer")]

@@ -9,13 +9,6 @@ namespace FenlaRex.Tests;
 [Collection("LiveServer")]
 public class RoomListTests
 {
-    private static async Task<string> LoginAsync()
-    {
-        var (success, session, message) = await new AuthService().LoginAsync("demo", "demo123");
-        Assert.True(success, message);
-        return session!.AppToken;
-    }
-
     private static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 400 && !condition(); i++) await Task.Delay(25);
@@ -25,7 +18,7 @@ public class RoomListTests
     [Fact]
     public async Task FirstPageThenLoadMoreUntilTheLastPage()
     {
-        var vm = new RoomListViewModel(await LoginAsync());
+        var vm = new RoomListViewModel(await LiveServerFixture.LoginAsync());
         await WaitUntil(() => !vm.IsLoading);
 
         // 默认 range 1（未结束）：55 间，第一页 50 间里的全景房（isPay 3）客户端不显示
@@ -45,7 +38,7 @@ public class RoomListTests
     [Fact]
     public async Task KeywordFiltersByTitleOrIdAndTabLoadsItsRange()
     {
-        var vm = new RoomListViewModel(await LoginAsync());
+        var vm = new RoomListViewModel(await LiveServerFixture.LoginAsync());
         await WaitUntil(() => !vm.IsLoading);
 
         vm.Keyword = "读书";
@@ -65,7 +58,7 @@ public class RoomListTests
     [Fact]
     public async Task ConfirmNeedsASelectionAndHandsItToTheWindow()
     {
-        var vm = new RoomListViewModel(await LoginAsync());
+        var vm = new RoomListViewModel(await LiveServerFixture.LoginAsync());
         await WaitUntil(() => !vm.IsLoading);
         var closed = false;
         vm.RequestClose += () => closed = true;
@@ -84,7 +77,7 @@ public class RoomListTests
     public async Task LanguageSwitchRefreshesRoomTextsUntilDetached()
     {
         I18n.Initialize("zh-CN");
-        var vm = new RoomListViewModel(await LoginAsync());
+        var vm = new RoomListViewModel(await LiveServerFixture.LoginAsync());
         await WaitUntil(() => !vm.IsLoading);
         var room = vm.Rooms[0];
         var changed = new List<string?>();
@@ -110,25 +103,14 @@ public class RoomListTests
     [Fact]
     public async Task ExpiredTokenShowsErrorAndRaisesSessionExpired()
     {
-        ApiAuth.Reset();
-        var expired = 0;
-        Action handler = () => expired++;
-        ApiAuth.SessionExpired += handler;
-        try
-        {
-            var vm = new RoomListViewModel("no-such-token");
-            await WaitUntil(() => !vm.IsLoading);
+        using var expired = new SessionExpiryCounter();
+        var vm = new RoomListViewModel("no-such-token");
+        await WaitUntil(() => !vm.IsLoading);
 
-            Assert.True(vm.HasError);
-            Assert.False(vm.ShowRoomList);
-            Assert.Equal(ApiAuth.ExpiredMessage, vm.ErrorMessage);
-            Assert.Equal(1, expired);
-        }
-        finally
-        {
-            ApiAuth.SessionExpired -= handler;
-            ApiAuth.Reset();
-        }
+        Assert.True(vm.HasError);
+        Assert.False(vm.ShowRoomList);
+        Assert.Equal(ApiAuth.ExpiredMessage, vm.ErrorMessage);
+        Assert.Equal(1, expired.Count);
     }
 }
 
@@ -138,27 +120,15 @@ public class TokenProbeTests(LiveServerFixture server)
     [Fact]
     public async Task IssuedTokenIsValid()
     {
-        var (_, session, _) = await new AuthService().LoginAsync("demo", "demo123");
-
-        Assert.True(await new LiveRoomService().ProbeTokenAsync(session!.AppToken));
+        Assert.True(await new LiveRoomService().ProbeTokenAsync(await LiveServerFixture.LoginAsync()));
     }
 
     [Fact]
     public async Task UnknownTokenIsInvalidWithoutSendingUserToLogin()
     {
-        ApiAuth.Reset();
-        var expired = false;
-        Action handler = () => expired = true;
-        ApiAuth.SessionExpired += handler;
-        try
-        {
-            Assert.False(await new LiveRoomService().ProbeTokenAsync("no-such-token"));
-            Assert.False(expired);
-        }
-        finally
-        {
-            ApiAuth.SessionExpired -= handler;
-        }
+        using var expired = new SessionExpiryCounter();
+        Assert.False(await new LiveRoomService().ProbeTokenAsync("no-such-token"));
+        Assert.Equal(0, expired.Count);
     }
 
     [Fact]

@@ -6,17 +6,10 @@ namespace FenlaRex.Tests;
 [Collection("LiveServer")]
 public class RtcServiceTests
 {
-    private static async Task<string> LoginAsync(string user, string password)
-    {
-        var (success, session, message) = await new AuthService().LoginAsync(user, password);
-        Assert.True(success, message);
-        return session!.AppToken;
-    }
-
     [Fact]
     public async Task HostGetsRoomCredentialsAndALocalStreamingUrl()
     {
-        var token = await LoginAsync("demo", "demo123");
+        var token = await LiveServerFixture.LoginAsync();
         var rtc = new RtcService();
 
         var (ok, data, err) = await rtc.GetUserSigAsync(token, 20002);
@@ -34,34 +27,23 @@ public class RtcServiceTests
     [Fact]
     public async Task InvalidTokenIsReportedAsExpiredThroughApiAuth()
     {
-        int expired = 0;
-        void OnExpired() => expired++;
-        ApiAuth.Reset();
-        ApiAuth.SessionExpired += OnExpired;
-        try
-        {
-            var (ok, data, err) = await new RtcService().GetUserSigAsync("no-such-token", 20002);
-            Assert.False(ok);
-            Assert.Null(data);
-            Assert.True(ApiAuth.IsExpiredMessage(err), err);
-            Assert.Equal(1, expired);
+        using var expired = new SessionExpiryCounter();
+        var (ok, data, err) = await new RtcService().GetUserSigAsync("no-such-token", 20002);
+        Assert.False(ok);
+        Assert.Null(data);
+        Assert.True(ApiAuth.IsExpiredMessage(err), err);
+        Assert.Equal(1, expired.Count);
 
-            var (urlOk, url, urlErr) = await new RtcService().GetStreamingUrlAsync("no-such-token", 20002);
-            Assert.False(urlOk);
-            Assert.Null(url);
-            Assert.True(ApiAuth.IsExpiredMessage(urlErr), urlErr);
-        }
-        finally
-        {
-            ApiAuth.SessionExpired -= OnExpired;
-            ApiAuth.Reset();
-        }
+        var (urlOk, url, urlErr) = await new RtcService().GetStreamingUrlAsync("no-such-token", 20002);
+        Assert.False(urlOk);
+        Assert.Null(url);
+        Assert.True(ApiAuth.IsExpiredMessage(urlErr), urlErr);
     }
 
     [Fact]
     public async Task AnotherHostsRoomGivesTheServerMessage()
     {
-        var token = await LoginAsync("guest", "guest123");
+        var token = await LiveServerFixture.LoginAsync("guest", "guest123");
         var (ok, url, err) = await new RtcService().GetStreamingUrlAsync(token, 20002);
         Assert.False(ok);
         Assert.Null(url);

@@ -19,13 +19,13 @@ public class SceneStoreTests
         {
             Sources =
             {
-                Dto(SourceType.Camera, d => { d.IsMirrored = false; d.CropLeft = 0.1; d.CropBottom = 0.2; }),
-                Dto(SourceType.Screen, d => { d.ScreenSourceName = "记事本"; d.ScreenIsWindow = true; d.ScreenIsMainScreen = false; }),
-                Dto(SourceType.Image, d => { d.FilePath = @"C:\图片\logo.png"; d.Opacity = 0.5; }),
-                Dto(SourceType.VideoFile, d => { d.FilePath = @"C:\v\clip.mp4"; d.Volume = 150; }),
-                Dto(SourceType.AudioFile, d => { d.FilePath = @"C:\a\bgm.mp3"; d.Volume = 30; d.IsVisible = false; }),
-                Dto(SourceType.Text, d => { d.Text = "欢迎\n来到直播间"; d.FontSize = 48; d.FontColor = "#FFFF00"; d.BgColor = "#80000000"; d.Bold = true; }),
-                Dto(SourceType.Color, d => { d.ColorHex = "#1E1E2E"; d.LockAspectRatio = false; }),
+                Dto("Camera", d => { d.IsMirrored = false; d.CropLeft = 0.1; d.CropBottom = 0.2; }),
+                Dto("Screen", d => { d.ScreenSourceName = "记事本"; d.ScreenIsWindow = true; d.ScreenIsMainScreen = false; }),
+                Dto("Image", d => { d.FilePath = @"C:\图片\logo.png"; d.Opacity = 0.5; }),
+                Dto("VideoFile", d => { d.FilePath = @"C:\v\clip.mp4"; d.Volume = 150; }),
+                Dto("AudioFile", d => { d.FilePath = @"C:\a\bgm.mp3"; d.Volume = 30; d.IsVisible = false; }),
+                Dto("Text", d => { d.Text = "欢迎\n来到直播间"; d.FontSize = 48; d.FontColor = "#FFFF00"; d.BgColor = "#80000000"; d.Bold = true; }),
+                Dto("Color", d => { d.ColorHex = "#1E1E2E"; d.LockAspectRatio = false; }),
             },
         };
 
@@ -51,9 +51,10 @@ public class SceneStoreTests
         Assert.Null(SceneStore.Load());
     }
 
-    private static SceneSourceDto Dto(SourceType type, Action<SceneSourceDto> fill)
+    // 类型名按字面写：已保存的场景文件里的名字改不得
+    private static SceneSourceDto Dto(string type, Action<SceneSourceDto> fill)
     {
-        var dto = new SceneSourceDto { Type = type.ToString(), Name = type + " 源", X = 12.5, Y = 40, Width = 640, Height = 360 };
+        var dto = new SceneSourceDto { Type = type, Name = type + " 源", X = 12.5, Y = 40, Width = 640, Height = 360 };
         fill(dto);
         return dto;
     }
