@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 
 namespace FenlaRex.Services;
 
-/// <summary>远程图片（直播间封面）：按 URL 下载并解码，进程内缓存，同一 URL 只下载一次。</summary>
+/// <summary>远程图片（直播间封面）：按 URL 下载并解码，进程内缓存；下载成功后同一 URL 不再下载。</summary>
 public static class RemoteImageCache
 {
     /// <summary>封面只做缩略显示，限制解码宽度，避免大图占满内存。</summary>
