@@ -179,10 +179,11 @@ public sealed class FileAudioMixer
                 for (var i = 0; i < n; i++)
                 {
                     slot.ReadFrame(out var l, out var r);
-                    if (i >= dstFrames) continue;
                     var gl = (int)((long)l * gNum / gDen);
                     var gr = (int)((long)r * gNum / gDen);
-                    MixFrame(dst, dstCh, i, gl, gr);
+                    // 48 kHz 环内第 i 帧落到目标采样率的对应帧（降采样取一、升采样重复）
+                    for (var d = (int)((long)i * dstFrames / mixFrames); d < (int)((long)(i + 1) * dstFrames / mixFrames); d++)
+                        MixFrame(dst, dstCh, d, gl, gr);
                     var al = Math.Abs(gl);
                     var ar = Math.Abs(gr);
                     if (al > peak) peak = al;

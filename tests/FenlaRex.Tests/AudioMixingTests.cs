@@ -85,5 +85,12 @@ public class AudioMixingTests
         var next = Frame(48000, 2, Interleave(480, 7, 7));
         monitor.onLocalProcessedAudioFrame(next);
         Assert.All(Samples(next.data), s => Assert.Equal(7, s));
+
+        // 16 kHz 的发布帧：环内 10 ms（480 帧）按时间落到 160 帧，不慢放、不丢后段
+        files.PushPcm16(half, Enumerable.Range(0, 960).Select(i => (short)(i / 2 * 2)).ToArray(), 960, 48000, 2);
+        var narrow = Frame(16000, 2, new short[320]);
+        monitor.onLocalProcessedAudioFrame(narrow);
+        var resampled = Samples(narrow.data);
+        Assert.All(Enumerable.Range(0, 160), d => Assert.InRange(resampled[2 * d], 3 * d, 3 * d + 2));
     }
 }

@@ -274,9 +274,13 @@ public class TRTCService : ITRTCCloudCallback, ITRTCLogCallback
     /// </summary>
     public void EnableCustomAudioCapture(bool enable)
     {
-        if (_cloud is null) return;
-        _cloud.enableCustomAudioCapture(enable);
-        CustomAudioCaptureEnabled = enable;
+        lock (_customAudioLifetime)
+        {
+            var cloud = _cloud;
+            if (cloud is null) return;
+            cloud.enableCustomAudioCapture(enable);
+            CustomAudioCaptureEnabled = enable;
+        }
         FileLogger.Info($"TRTC enableCustomAudioCapture={enable}");
     }
 

@@ -548,7 +548,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         // 距离上次 state=2 健康已久——如果是偶发故障，计数重置；连续高频故障才升级
-        if (DateTime.UtcNow - _cdnHealthyAtUtc > TimeSpan.FromSeconds(LocalWorkerHealthyWindowSeconds))
+        if (_cdnPushConfirmed && DateTime.UtcNow - _cdnHealthyAtUtc > TimeSpan.FromSeconds(LocalWorkerHealthyWindowSeconds))
         {
             if (_localWorkerRestartCount > 0)
             {
@@ -679,6 +679,7 @@ public partial class MainViewModel : ObservableObject
             _cdnUpdateRetryCount = 0;
             _cdnFullRepublishTried = false;
         }
+        _cdnHealthyAtUtc = DateTime.MinValue; // 健康期到此结束：下次 state=2 之前的恢复不再重置计数
         if (_cdnRecoverCycleCount >= 3)
         {
             _cdnRepublishInFlight = false;
