@@ -65,6 +65,7 @@ public partial class RoomListViewModel : ObservableObject
     [RelayCommand]
     public async Task LoadAsync()
     {
+        var generation = ++_loadGeneration;
         _pageNum = 1;
         _hasMore = true;
         IsLoading = true;
@@ -76,6 +77,7 @@ public partial class RoomListViewModel : ObservableObject
         try
         {
             var (success, rooms, hasMore, error) = await _service.FetchRoomsAsync(_appToken, _currentRange, _pageNum, PageSize, "");
+            if (generation != _loadGeneration) return; // 已被换页签或刷新取代
             if (!success)
             {
                 ErrorMessage = string.IsNullOrWhiteSpace(error)
@@ -94,14 +96,18 @@ public partial class RoomListViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (generation != _loadGeneration) return;
             ErrorMessage = I18n.T("Rooms.Failed");
             _allRooms = new List<LiveRoom>();
             Diagnostics.FileLogger.Error("直播间列表加载异常", ex);
         }
         finally
         {
-            IsLoading = false;
-            NotifyListState();
+            if (generation == _loadGeneration)
+            {
+                IsLoading = false;
+                NotifyListState();
+            }
         }
     }
 
@@ -110,15 +116,18 @@ public partial class RoomListViewModel : ObservableObject
     private int _pageNum = 1;
     private bool _hasMore = true;
     private bool _isLoadingMore;
+    private int _loadGeneration;
 
     public async Task LoadMoreAsync()
     {
         if (_isLoadingMore || !_hasMore || IsLoading || HasError) return;
         _isLoadingMore = true;
+        var generation = _loadGeneration;
         try
         {
             _pageNum++;
             var (success, rooms, hasMore, error) = await _service.FetchRoomsAsync(_appToken, _currentRange, _pageNum, PageSize, "");
+            if (generation != _loadGeneration) return; // 期间已换页签或刷新，旧页作废
             if (!success)
             {
                 _pageNum--;
@@ -135,7 +144,7 @@ public partial class RoomListViewModel : ObservableObject
         }
         catch
         {
-            _pageNum--;
+            if (generation == _loadGeneration) _pageNum--;
         }
         finally
         {

@@ -27,6 +27,12 @@ public class RoomListTests
         Assert.DoesNotContain(vm.Rooms, r => r.Status == LiveRoomStatus.Ended || r.IsPay == 3);
         Assert.Equal(LiveRoomStatus.Live, vm.Rooms.Single(r => r.RoomId == "20001").Status);
 
+        // 前一次加载未返回时再刷新：只留最后一次的结果，不重复
+        var earlier = vm.LoadAsync();
+        await vm.LoadAsync();
+        await earlier;
+        Assert.Equal(49, vm.Rooms.Count);
+
         await vm.LoadMoreAsync();
         Assert.Equal(54, vm.Rooms.Count);
         Assert.Equal(54, vm.Rooms.Select(r => r.RoomId).Distinct().Count());
@@ -53,6 +59,15 @@ public class RoomListTests
         await WaitUntil(() => !vm.IsLoading && vm.Rooms.Count == 2);
         Assert.All(vm.Rooms, r => Assert.Equal(LiveRoomStatus.Ended, r.Status));
         Assert.Equal(2, vm.CurrentRange);
+
+        // 加载更多在途时换页签：旧页签的那一页作废
+        vm.SwitchTab(1);
+        await WaitUntil(() => !vm.IsLoading && vm.Rooms.Count == 49);
+        var more = vm.LoadMoreAsync();
+        vm.SwitchTab(2);
+        await more;
+        await WaitUntil(() => !vm.IsLoading);
+        Assert.Equal(2, vm.Rooms.Count);
     }
 
     [Fact]
