@@ -1,612 +1,393 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Windows;
-using System.Windows.Threading;
+using System.Collections.ObjectModel;
+using System.Net.Http;
+using System.Text.Json;
+using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using System.Threading.Tasks;
 using FenlaRex.Compositor;
-using FenlaRex.Diagnostics;
-using FenlaRex.Localization;
 using FenlaRex.Models;
 using FenlaRex.Services;
-using trtc;
+using FenlaRex.Diagnostics;
+using FenlaRex.Localization;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Threading;
 
-namespace FenlaRex.ViewModels
+namespace FenlaRex.ViewModels;
+
+public partial class MainViewModel : ObservableObject
 {
-    public partial class MainViewModel : ObservableObject
+    private string _appToken = "";
+    private string _statusTextKey = "Status.Ready";
+    private object[] _statusOverrideArgs = Array.Empty<object>();
+    private int _lastCdnState = -1;
+    private DateTime _cdnState2ValidAfterUtc = DateTime.MinValue;
+    private string _cdnPendingReason = "";
+    private DateTime _cdnHealthyAtUtc = DateTime.MinValue;
+
+    public VideoCompositor Compositor { get; } = new();
+    public AudioMixer AudioMixer { get; } = new();
+    private readonly LocalCdnPusher _localCdn = new();
+    private readonly Dictionary<ScreenSource, ScreenCapturer> _screenCapturers = new();
+    private readonly WalletService _wallet = new();
+    private readonly HashSet<string> _hostIdentityIds = new(StringComparer.OrdinalIgnoreCase);
+    private string _rtcUserId = "";
+    private DateTime _hostReclaimWindowUtc = DateTime.MinValue;
+    private readonly ConcurrentDictionary<string, RemoteVideoSource> _coHostSources = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, DateTime> _mikeKeepUntilUtc = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _trtcRemoteUsers = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, DateTime> _trtcLeaveUntilUtc = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _droppedUntilReenter = new(StringComparer.OrdinalIgnoreCase);
+    private readonly CoHostAudioMixer _coHostAudioMixer = new();
+
+    [ObservableProperty] private string _roomId = "";
+    [ObservableProperty] private string _userId = "";
+    [ObservableProperty] private string _currentRoomTitle = "";
+    [ObservableProperty] private string _statusText = I18n.T("Status.Ready");
+    [ObservableProperty] private string _liveBadgeText = I18n.T("Badge.Idle");
+    [ObservableProperty] private string _uplinkStatsText = "";
+    [ObservableProperty] private string _logText = "";
+    public ObservableCollection<CoHostRequest> CoHostRequests { get; } = new();
+    public ObservableCollection<CoHostMember> CoHostMembers { get; } = new();
+    public ObservableCollection<CoHostForbidden> CoHostForbidden { get; } = new();
+    [ObservableProperty] private string _coHostStatusText = I18n.T("CoHost.NeedLive");
+    [ObservableProperty] private int _coHostAcceptType = 3;
+    private int _serverAcceptType = 3;
+    private string _guestInviteLoadRoomId = "";
+    [ObservableProperty] private string _guestInviteCode = "";
+    public IReadOnlyList<CoHostLayoutOption> CoHostLayoutOptions { get; } = new[]
     {
-        // ─── 系统音频 ───
+        new CoHostLayoutOption { Value = CoHostLayoutMode.PipTopRight, LabelKey = "Layout.PipTopRight" },
+        new CoHostLayoutOption { Value = CoHostLayoutMode.PipBottomRight, LabelKey = "Layout.PipBottomRight" },
+        new CoHostLayoutOption { Value = CoHostLayoutMode.PipTopLeft, LabelKey = "Layout.PipTopLeft" },
+        new CoHostLayoutOption { Value = CoHostLayoutMode.PipBottomLeft, LabelKey = "Layout.PipBottomLeft" },
+        new CoHostLayoutOption { Value = CoHostLayoutMode.GuestFull, LabelKey = "Layout.GuestFull" },
+        new CoHostLayoutOption { Value = CoHostLayoutMode.Split2, LabelKey = "Layout.Split2" },
+        new CoHostLayoutOption { Value = CoHostLayoutMode.Grid4, LabelKey = "Layout.Grid4" },
+        new CoHostLayoutOption { Value = CoHostLayoutMode.Grid9, LabelKey = "Layout.Grid9" },
+        new CoHostLayoutOption { Value = CoHostLayoutMode.Grid16, LabelKey = "Layout.Grid16" },
+    };
+    private int _lastNsfSurplusFen = int.MinValue;
+    private DateTime _lastNsfPopupUtc = DateTime.MinValue;
+    [ObservableProperty] private string _publishTaskId = "";
+    [ObservableProperty] private string _liveDurationText = "00:00:00";
+    [ObservableProperty] private string _coHostBalanceText = "";
+    [ObservableProperty] private bool _isDanmakuEnabled = true;
+    [ObservableProperty] private string _loggedInUsername = "";
 
-        private void ApplySystemAudioVolume()
+    private readonly AudioLevelMonitor _audioLevelMonitor = new();
+    private string _activeCameraName = "";
+    private string _activeCameraPid = "";
+    [ObservableProperty] private string _speakerHintText = "";
+
+    public MainViewModel(UserSession? session = null, LiveRoom? room = null)
+    {
+        _dispatcher = Dispatcher.CurrentDispatcher;
+        _trtc = new TRTCService(_dispatcher);
+        if (session != null)
         {
-            if (!IsSystemAudioActive)
-            {
-                if (_systemLoopbackRunning)
-                {
-                    _trtc.StopSystemAudioLoopback();
-                    _systemLoopbackRunning = false;
-                    FileLogger.Info("系统音频回环: 已停止（通道未启用）");
-                }
+            LoggedInUsername = session.DisplayName;
+            UserId = ResolveTrtcUserIdFromSession(session);
+            _appToken = session.AppToken;
+            RememberHostIdentity(session.NumericUserId);
+            RememberHostIdentity(session.Username);
+            RememberHostIdentity(session.DisplayName);
+            RememberHostIdentity(session.Uuid);
+            if (session.UserId > 0)
+                RememberHostIdentity(session.UserId.ToString());
+            RememberHostIdentity(UserId);
+            RememberHostIdentity(ExpectedWinRtcUserId(UserId));
+            DanmakuService.Instance.SetUserNumericId(session.NumericUserId);
+            DanmakuService.Instance.RoomStatsUpdated += OnRoomStatsUpdated;
+            DanmakuService.Instance.RtcEventReceived += OnRtcWsEvent;
+        }
+        _trtc.EnterRoomResult += OnEnterRoomResult;
+        _trtc.ExitRoomResult += OnExitRoomResult;
+        _trtc.RemoteUserEnter += OnRemoteUserEnter;
+        _trtc.RemoteUserLeave += OnRemoteUserLeave;
+        _trtc.RemoteUserVideoAvailable += OnRemoteUserVideoAvailable;
+        _trtc.RemoteUserSubStreamAvailable += OnRemoteUserSubStreamAvailable;
+        _trtc.RemoteUserAudioAvailable += OnRemoteUserAudioAvailable;
+        _trtc.OnStartPublishMediaStreamResult += OnPublishMediaStreamResult;
+        _trtc.OnUpdatePublishMediaStreamResult += OnUpdatePublishMediaStreamResult;
+        _trtc.OnCdnStreamStateChanged += OnCdnStreamStateChanged;
+        _trtc.OnConnectionLost += OnTrtcConnectionLost;
+        _trtc.OnTryToReconnect += OnTrtcTryToReconnect;
+        _trtc.OnConnectionRecovery += OnTrtcConnectionRecovery;
+        _trtc.OnSdkError += OnTrtcSdkError;
+        _trtc.OnUplinkStats += OnTrtcUplinkStats;
+        _trtc.LocalMicVolume += OnLocalMicVolume;
+        _trtc.RemoteVideoFrame += OnRemoteVideoFrame;
+        _trtc.DeviceChanged += OnTrtcDeviceChanged;
+        _trtc.AudioProcessProfileChanged += OnTrtcAudioProcessProfileChanged;
+        CoHostLayout = new CoHostLayoutManager(Compositor);
+        SceneSourcesView = CollectionViewSource.GetDefaultView(Compositor.Sources);
+        SceneSourcesView.Filter = obj => obj is SourceItem s && s.Type != SourceType.RemoteVideo;
+        I18n.LanguageChanged += OnUiLanguageChanged;
+        CoHostRequests.CollectionChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(HasCoHostRequests));
+            OnPropertyChanged(nameof(WaitingSectionTitle));
+            OnPropertyChanged(nameof(ShowCoHostTabDot));
+            OnPropertyChanged(nameof(ShowWaitingTabDot));
+        };
+        CoHostMembers.CollectionChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(HasCoHostMembers));
+            OnPropertyChanged(nameof(MikeSectionTitle));
+            OnPropertyChanged(nameof(IsCoHostMikeFull));
+            RefreshCoHostStatusHint();
+            if (IsCoHostEnabled)
+                ApplyCoHostLayout();
+        };
+        CoHostForbidden.CollectionChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(HasCoHostForbidden));
+            OnPropertyChanged(nameof(ForbidSectionTitle));
+        };
+        _audioLevelMonitor.CoHostMixer = _coHostAudioMixer;
+        _audioLevelMonitor.FileMixer = FileAudioMixer.Instance;
+        _audioLevelMonitor.CdnPusher = _localCdn;
+        _localCdn.CoHostMixer = _coHostAudioMixer;
+        _localCdn.MixerLevels = AudioMixer;
+        _localCdn.TrtcCustom = _trtc;
+        Compositor.CdnVideoSink = _localCdn;
+        _localCdn.StatusChanged += OnLocalCdnStatus;
+        _localCdn.ErrorOccurred += OnLocalCdnError;
+        FileAudioMixer.Instance.ActiveChanged += OnFileAudioActiveChanged;
+        if (!string.IsNullOrEmpty(_appToken))
+            _coHostService = new CoHostService(_appToken);
+
+        Action<double> onMicLevel = level =>
+        {
+            var now = Environment.TickCount64;
+            if (now - _lastMicLevelUiTick < 80)
                 return;
-            }
-
-            if (AudioMixer.ScreenAudioMuted || AudioMixer.ScreenAudioVolume <= 0)
-            {
-                if (_systemLoopbackRunning)
-                {
-                    _trtc.StopSystemAudioLoopback();
-                    _systemLoopbackRunning = false;
-                    FileLogger.Info(AudioMixer.ScreenAudioMuted ? "系统音频回环: 已静音（停止采集）" : "系统音频回环: 音量为 0（停止采集）");
-                }
-                _trtc.SetSystemAudioLoopbackVolume(0);
+            _lastMicLevelUiTick = now;
+            _dispatcher.BeginInvoke(() => AudioMixer.SetMicLevel((uint)Math.Round(level)), DispatcherPriority.Background);
+        };
+        _audioLevelMonitor.MicRawAudioLevel += onMicLevel;
+        _localCdn.MicLevel += onMicLevel; // 开播时 TRTC 麦克风已停，电平取自本地混音
+        _systemAudioLevelCapture = new SystemAudioLevelCapture(level =>
+        {
+            var now = Environment.TickCount64;
+            if (now - _lastScreenAudioUiTick < 80)
                 return;
-            }
-
-            if (!_systemLoopbackRunning)
-            {
-                _trtc.StartSystemAudioLoopback();
-                _systemLoopbackRunning = true;
-                FileLogger.Info("系统音频回环: 已启动");
-            }
-
-            int sdkVol = MapUiVolumeToSdk(AudioMixer.ScreenAudioVolume);
-            _trtc.SetSystemAudioLoopbackVolume(sdkVol);
-        }
-
-        /// <summary>
-        /// UI 0–100 (%) → SDK 0–150。系统声音占比较大，乘 1.5 增益，使 UI 几乎满量时 SDK 接近 150。
-        /// </summary>
-        private static int MapUiVolumeToSdk(int uiPercent)
+            _lastScreenAudioUiTick = now;
+            _dispatcher.BeginInvoke(() => AudioMixer.SetScreenAudioLevel(level), DispatcherPriority.Background);
+        });
+        AudioMixer.PropertyChanged += (_, e) =>
         {
-            const int sdkMax = 150;
-            double mapped = Math.Clamp(uiPercent, 0, 100) * sdkMax / 100.0;
-            return (int)Math.Round(mapped);
-        }
-        // ─── 摄像头 ───
-
-        [RelayCommand]
-        private void ToggleCamera()
+            if (e.PropertyName is nameof(AudioMixer.MicMuted) or nameof(AudioMixer.MicVolume)
+                                  or nameof(AudioMixer.ScreenAudioMuted) or nameof(AudioMixer.ScreenAudioVolume))
+                ApplyAudioPublishState();
+        };
+        Compositor.Log += msg => _dispatcher.BeginInvoke(() => OnLogMessage(msg));
+        _trtc.Initialize();
+        _connectionTimeoutTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        _connectionTimeoutTimer.Tick += OnConnectionTimeout;
+        if (_trtc.Cloud != null)
         {
-            _cameraStoppedDueToUnplug = false;
-            var camCount = GetSourceCount(SourceType.Camera);
-            if (camCount >= 1)
-            {
-                MessageBox.Show(I18n.T("Dialog.MaxCamera"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            string name = AppSettings.Current.PreferredCameraName?.Trim() ?? "";
-            string pid = AppSettings.Current.PreferredCameraPid?.Trim() ?? "";
-            int deviceIdx = Helpers.CameraDeviceHelper.ResolveIndex(name, pid);
-
-            var camSrc = new CameraSource
-            {
-                Name = string.IsNullOrEmpty(name) ? I18n.T("Common.Camera") : I18n.F("Source.CameraNamed", name),
-                X = 40,
-                Y = 40,
-                LockAspectRatio = true
-            };
-            camSrc.SetDisplaySizeFromNative(1920, 1080, Compositor.CanvasWidth, Compositor.CanvasHeight, 0.35, initAspectRatio: true);
-            Compositor.AddSource(camSrc);
-            SelectedSource = camSrc;
-
-            StartCameraCapturer(camSrc, deviceIdx, name);
-            IsCameraOn = true;
-            OnLogMessage(string.IsNullOrEmpty(name) ? I18n.T("Log.CameraAdded") : I18n.F("Log.CameraAddedNamed", name));
+            Compositor.SetCloud(_trtc.Cloud);
+            AudioMixer.SetCloud(_trtc.Cloud);
+            _trtc.SetupAudioLevelMonitor(_audioLevelMonitor);
         }
 
-        /// <summary>应用设置中心选择的摄像头（切换采集与 SDK 设备）。</summary>
-        public void ApplyPreferredCameraDevice(bool restartIfCapturing)
+        Compositor.Start();
+        StartAlwaysOnAudio();
+        ApplyAudioPublishState();
+        ApplyVideoPublishState();
+
+        if (room != null)
         {
-            string name = AppSettings.Current.PreferredCameraName?.Trim() ?? "";
-            string pid = AppSettings.Current.PreferredCameraPid?.Trim() ?? "";
-            int deviceIdx = Helpers.CameraDeviceHelper.ResolveIndex(name, pid);
-
-            var cam = Compositor.Sources.OfType<CameraSource>().FirstOrDefault();
-            if (cam != null && !string.IsNullOrEmpty(name))
-                cam.Name = I18n.F("Source.CameraNamed", name);
-
-            try
-            {
-                if (!string.IsNullOrWhiteSpace(pid))
-                    _trtc.Cloud?.getDeviceManager()
-                        ?.setCurrentDevice(TXMediaDeviceType.TXMediaDeviceTypeCamera, pid);
-            }
-            catch (Exception ex)
-            {
-                FileLogger.Warn($"切换 SDK 摄像头设备失败: {ex.Message}");
-            }
-
-            if (!restartIfCapturing || cam == null || _cameraCapturer == null)
-                return;
-
-            StartCameraCapturer(cam, deviceIdx, name);
-            OnLogMessage(string.IsNullOrEmpty(name)
-                ? I18n.T("Log.CameraSwitched")
-                : I18n.F("Log.CameraSwitchedNamed", name));
+            RoomId = room.RoomId;
+            CurrentRoomTitle = room.Title;
+            AppSettings.Current.SaveLastRoom(room);
+            _ = DanmakuService.Instance.SubscribeAsync(room.RoomId);
         }
 
-        private void StartCameraCapturer(CameraSource camSrc, int deviceIndex, string deviceName)
+        RefreshCoHostStatusHint();
+        RestoreScene();
+        HookScenePersistence();
+    }
+
+    public bool CanChangeAccountOrRoom => !IsPublishing && !_isStartingPublish && !IsConnectingRoom && !_isExitingRoom;
+
+    public bool IsLiveSessionActive => IsPublishing || _isStartingPublish || IsInRoom || IsConnectingRoom;
+
+    public void NotifyAuthExpiredStay()
+    {
+        IsAuthExpiredStay = true;
+        StopCoHostBalanceRefresh();
+        NotifyCoHostCommandsCanExecuteChanged();
+        OnLogMessage(I18n.T("Log.AuthPaused"));
+    }
+
+    private void ResetCoHostBecauseLiveStopped()
+    {
+        if (!IsCoHostEnabled && CoHostMembers.Count == 0 && CoHostRequests.Count == 0 && _coHostSources.IsEmpty)
+            return;
+        OnLogMessage(I18n.T("Log.LiveStopped"));
+        CleanupCoHostLocal(notifyBackend: true);
+    }
+
+    private void NotifyAccountRoomCommandsCanExecuteChanged()
+    {
+        LogoutCommand.NotifyCanExecuteChanged();
+        SwitchRoomCommand.NotifyCanExecuteChanged();
+    }
+
+    [RelayCommand]
+    private void ToggleDanmaku() => IsDanmakuEnabled = !IsDanmakuEnabled;
+
+    public event Action? RequestLogout;
+
+    [RelayCommand(CanExecute = nameof(CanChangeAccountOrRoom))]
+    private void Logout()
+    {
+        FileLogger.Info("用户退出登录");
+        RequestLogout?.Invoke();
+    }
+
+    [RelayCommand(CanExecute = nameof(CanChangeAccountOrRoom))]
+    private async Task SwitchRoomAsync()
+    {
+        var win = new RoomListWindow(_appToken) { Owner = Application.Current.MainWindow };
+        if (win.ShowDialog() != true || win.SelectedRoom is not { } room)
+            return;
+
+        if (IsInRoom || IsConnectingRoom)
+            LeaveRoomInternal();
+
+        await DanmakuService.Instance.UnsubscribeAsync();
+
+        RoomId = room.RoomId;
+        CurrentRoomTitle = room.Title;
+        OnlineCount = 0;
+        LikeCount = 0;
+        CommentCount = 0;
+
+        await DanmakuService.Instance.SubscribeAsync(room.RoomId);
+        AppSettings.Current.SaveLastRoom(room);
+        FileLogger.Info($"切换直播间: {room.RoomId} - {room.Title}");
+        OnPropertyChanged(nameof(DanmakuMessages));
+    }
+
+    [RelayCommand]
+    private void ToggleLive()
+    {
+        if (IsPublishing || _isStartingPublish)
         {
-            var devices = Helpers.CameraDeviceHelper.Enumerate();
-            var actual = devices.Find(d => d.Index == deviceIndex) ?? devices.FirstOrDefault();
-            _activeCameraName = actual?.Name ?? deviceName ?? "";
-            _activeCameraPid = actual?.DevicePath ?? "";
-
-            _cameraCapturer?.Dispose();
-            _cameraCapturer = new CameraCapturer(camSrc, deviceIndex, string.IsNullOrWhiteSpace(deviceName) ? null : deviceName,
-                () => Compositor.RequestRender());
-            _cameraCapturer.Log += msg => _dispatcher.BeginInvoke(() => OnLogMessage(msg));
-            _cameraCapturer.OpenFailed += fail => _dispatcher.BeginInvoke(() =>
-            {
-                MessageBox.Show(fail, I18n.T("Common.Camera"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                StopCameraCapture(removeSource: true);
-            });
-            _cameraCapturer.Start();
+            StopLiveInternal();
+            return;
         }
 
-        private void StopCameraCapture(bool removeSource = true)
+        StartLiveInternal();
+    }
+
+    private void StartLiveInternal()
+    {
+        if (IsPublishing || _isStartingPublish)
+            return;
+
+        if (!IsInRoom)
         {
-            _cameraCapturer?.Dispose();
-            _cameraCapturer = null;
-            IsCameraOn = false;
-            if (!removeSource) return;
-
-            var toRemove = Compositor.Sources.OfType<CameraSource>().ToList();
-            foreach (var src in toRemove)
-            {
-                if (SelectedSource == src) SelectedSource = null;
-                Compositor.RemoveSource(src);
-            }
+            _pendingLiveStart = true;
+            if (!TryEnterRoom())
+                _pendingLiveStart = false;
+            return;
         }
 
-        private void OnTrtcDeviceChanged(string deviceId, TRTCDeviceType type, TRTCDeviceState state)
+        BeginPublish();
+    }
+
+    private void StopLiveInternal()
+    {
+        if (!IsPublishing && !_isStartingPublish && string.IsNullOrEmpty(PublishTaskId))
+            return;
+
+        _isStartingPublish = false;
+        _pendingLiveStart = false;
+        _localCdn.Stop();
+        DetachCdnProgramAudio();
+        Compositor.EnableTrtcPush(false);
+        IsPublishing = false;
+        ApplyVideoPublishState();
+        RefreshScreenCapturersPerformanceMode();
+        _trtc.StopPublishMediaStream("");
+        PublishTaskId = "";
+        StopLiveDurationTimer();
+        ResetPublishHealthState();
+        UpdateStatusText();
+        NotifyAccountRoomCommandsCanExecuteChanged();
+        LeaveRoomInternal();
+    }
+
+    private void ResetPublishHealthState()
+    {
+        AbortCdnAttempt("reset");
+        StopCdnConfirmTimer();
+        _statusOverride = null;
+        _statusOverrideKey = null;
+        _statusOverrideArgs = Array.Empty<object>();
+        _lastCdnState = -1;
+        _cdnPushConfirmed = false;
+        _awaitingCdnConfirm = false;
+        _cdnUpdateRetryCount = 0;
+        _cdnFullRepublishTried = false;
+        _cdnRecoverCycleCount = 0;
+        _cdnRepublishInFlight = false;
+        _cdnState2ValidAfterUtc = DateTime.MinValue;
+        _localWorkerRestartCount = 0;
+        _cdnHealthyAtUtc = DateTime.MinValue;
+        _cdnPendingLocalWorker = false;
+    }
+
+    private bool TryEnterRoom()
+    {
+        if (_isCleaningUp)
+            return false;
+        if (IsAuthExpiredStay)
         {
-            if (_isCleaningUp) return;
-
-            if (type == TRTCDeviceType.TRTCDeviceTypeMic)
-            {
-                OnMicDeviceChanged(deviceId, state);
-                return;
-            }
-
-            if (type != TRTCDeviceType.TRTCDeviceTypeCamera) return;
-
-            string prefName = AppSettings.Current.PreferredCameraName?.Trim() ?? "";
-            string prefPid = AppSettings.Current.PreferredCameraPid?.Trim() ?? "";
-
-            if (state == TRTCDeviceState.TRTCDeviceStateRemove)
-            {
-                if (!IsCameraOn) return;
-                bool isActive = Helpers.CameraDeviceHelper.IdMatches(deviceId, _activeCameraName, _activeCameraPid)
-                               || Helpers.CameraDeviceHelper.IdMatches(deviceId, prefName, prefPid)
-                               || !Helpers.CameraDeviceHelper.DeviceStillPresent(_activeCameraName, _activeCameraPid);
-                if (!isActive) return;
-
-                if (_cameraStoppedDueToUnplug) return;
-                _cameraStoppedDueToUnplug = true;
-
-                StopCameraCapture(removeSource: false);
-                OnLogMessage(I18n.T("Log.CameraDisconnected"));
-                MessageBox.Show(I18n.T("Dialog.CameraUnplugged"), I18n.T("Common.Camera"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            if (state == TRTCDeviceState.TRTCDeviceStateAdd)
-            {
-                if (!_cameraStoppedDueToUnplug) return;
-                _cameraStoppedDueToUnplug = false;
-                OnLogMessage(string.IsNullOrWhiteSpace(deviceId)
-                    ? I18n.T("Log.CameraPlugged")
-                    : I18n.F("Log.CameraPluggedId", deviceId));
-
-                var result = MessageBox.Show(I18n.T("Dialog.CameraReplug"),
-                    I18n.T("Common.Camera"), System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
-
-                if (result != System.Windows.MessageBoxResult.Yes) return;
-                var cam = Compositor.Sources.OfType<CameraSource>().FirstOrDefault();
-                if (cam != null)
-                {
-                    int idx = Helpers.CameraDeviceHelper.ResolveIndex(
-                        string.IsNullOrEmpty(prefName) ? _activeCameraName : prefName,
-                        string.IsNullOrEmpty(prefPid) ? _activeCameraPid : prefPid);
-                    StartCameraCapturer(cam, idx, string.IsNullOrEmpty(prefName) ? _activeCameraName : prefName);
-                    IsCameraOn = true;
-                    OnLogMessage(I18n.T("Log.CameraReopened"));
-                }
-                else
-                {
-                    ToggleCamera();
-                }
-            }
+            MessageBox.Show(I18n.T("Dialog.SessionExpiredStart"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
         }
 
-        private void OnMicDeviceChanged(string deviceId, TRTCDeviceState state)
+        if (IsInRoom)
+            return true;
+
+        if (IsConnectingRoom)
+            return true;
+
+        if (_isExitingRoom)
         {
-            if (state == TRTCDeviceState.TRTCDeviceStateRemove)
-            {
-                string prefMicPid = AppSettings.Current.PreferredMicPid?.Trim() ?? "";
-                if (!string.IsNullOrEmpty(prefMicPid) && deviceId != prefMicPid) return;
-
-                if (!IsMicOn && !_localCdn.IsPushing && !_cdnProgramAudio) return;
-
-                if (_micStoppedDueToUnplug) return;
-                _micStoppedDueToUnplug = true;
-
-                OnLogMessage(I18n.T("Log.MicDisconnected"));
-                MessageBox.Show(I18n.T("Dialog.MicUnplugged"), I18n.T("Common.Mic"),
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            if (state == TRTCDeviceState.TRTCDeviceStateAdd)
-            {
-                if (!_micStoppedDueToUnplug) return;
-                _micStoppedDueToUnplug = false;
-                OnLogMessage(string.IsNullOrWhiteSpace(deviceId)
-                    ? I18n.T("Log.MicPlugged")
-                    : I18n.F("Log.MicPluggedId", deviceId));
-
-                var result = System.Windows.MessageBox.Show(I18n.T("Dialog.MicReplug"),
-                    I18n.T("Common.Mic"), System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
-
-                if (result != System.Windows.MessageBoxResult.Yes) return;
-
-                RestartMicAfterReplug();
-            }
+            _pendingEnterAfterExit = true;
+            FileLogger.Info("正在退房，待 onExitRoom 后再进房");
+            return true;
         }
 
-        private void RestartMicAfterReplug()
+        if (string.IsNullOrWhiteSpace(RoomId) || string.IsNullOrWhiteSpace(UserId))
         {
-            try
-            {
-                if (_localCdn.IsPushing || _cdnProgramAudio)
-                    _localCdn.StartWasapiMix(AppSettings.Current.PreferredMicPid);
-                else
-                    EnsureAlwaysOnAudio(forceRestartMic: true);
-                OnLogMessage(I18n.T("Log.MicReopened"));
-            }
-            catch (Exception ex)
-            {
-                FileLogger.Error("重开麦克风失败", ex);
-                MessageBox.Show(I18n.F("Dialog.MicReopenFailed", ex.Message), I18n.T("Common.Mic"),
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
+            MessageBox.Show(I18n.T("Dialog.PickRoomFirst"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
         }
 
-        [RelayCommand]
-        private void ToggleMic()
+        if (!uint.TryParse(RoomId, out var numericRoomId))
         {
-            AudioMixer.MicMuted = !AudioMixer.MicMuted;
+            MessageBox.Show(I18n.T("Dialog.RoomIdNumeric"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
         }
 
-        [RelayCommand]
-        private void ToggleVideoMute()
-        {
-            IsVideoMuted = !IsVideoMuted;
-            ApplyVideoPublishState();
-        }
-
-        // ─── 屏幕共享 ───
-
-        [RelayCommand]
-        private void ToggleScreenShare()
-        {
-            var screenCount = GetSourceCount(SourceType.Screen);
-            if (screenCount >= 2)
-            {
-                MessageBox.Show(I18n.T("Dialog.MaxScreen"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            if (_trtc.Cloud == null) return;
-
-            var selectWindow = new ScreenSourceSelectWindow(_trtc.Cloud)
-            {
-                Owner = Application.Current.MainWindow
-            };
-            if (selectWindow.ShowDialog() == true && selectWindow.IsConfirmed)
-            {
-                StartScreenShareInternal(selectWindow.SelectedSource);
-            }
-        }
-
-        private void StartScreenShareInternal(TRTCScreenCaptureSourceInfo source)
-        {
-            StartScreenShareCore(source);
-        }
-
-        private ScreenSource StartScreenShareCore(TRTCScreenCaptureSourceInfo source)
-        {
-            var captureBounds = ScreenCapturer.ResolveCaptureBounds(source);
-            bool isWin = source.type == TRTCScreenCaptureSourceType.TRTCScreenCaptureSourceTypeWindow;
-
-            double nativeW = captureBounds.Width;
-            double nativeH = captureBounds.Height;
-            double canvasW = Compositor.CanvasWidth;
-            double canvasH = Compositor.CanvasHeight;
-
-                var screenSrc = new ScreenSource
-                {
-                    Name = source.sourceName ?? I18n.T("Source.ScreenShare"),
-                    X = 0,
-                    Y = 0,
-                    LockAspectRatio = true,
-                    CaptureSourceName = source.sourceName ?? "",
-                    CaptureIsWindow = isWin,
-                    CaptureIsMainScreen = source.isMainScreen
-                };
-                screenSrc.SetDisplaySizeFromNative(nativeW, nativeH, canvasW, canvasH, maxScale: 1.0);
-                Compositor.AddSource(screenSrc);
-
-                var screenCapturer = new ScreenCapturer(screenSrc, source.sourceId, isWin, captureBounds,
-                    requestRender: () => Compositor.RequestRender(),
-                    onCaptureGeometryChanged: (pw, ph) => _dispatcher.BeginInvoke(() =>
-                    {
-                        screenSrc.SyncCaptureGeometry(pw, ph, (int)canvasW, (int)canvasH);
-                        Compositor.RequestRender();
-                    }, DispatcherPriority.Render));
-
-                screenCapturer.SetPerformanceMode(IsPublishing || IsInRoom);
-
-                screenCapturer.Log += msg => _dispatcher.BeginInvoke(() => OnLogMessage(msg));
-                screenCapturer.Start();
-
-                _screenCapturers[screenSrc] = screenCapturer;
-                RefreshScreenCapturersPerformanceMode();
-                IsScreenSharing = true;
-
-                return screenSrc;
-        }
-
-        private void StopScreenSource(ScreenSource screenSource)
-        {
-            if (_screenCapturers.TryGetValue(screenSource, out var capturer))
-            {
-                capturer.Stop();
-                capturer.Dispose();
-                _screenCapturers.Remove(screenSource);
-            }
-
-            Compositor.RemoveSource(screenSource);
-
-            if (GetSourceCount(SourceType.Screen) == 0)
-                IsScreenSharing = false;
-        }
-
-        private void StopAllScreenShares()
-        {
-            foreach (var kv in _screenCapturers)
-            {
-                kv.Value.Stop();
-                kv.Value.Dispose();
-            }
-            _screenCapturers.Clear();
-
-            for (int i = Compositor.Sources.Count - 1; i >= 0; i--)
-            {
-                if (Compositor.Sources[i] is ScreenSource)
-                    Compositor.RemoveSource(Compositor.Sources[i]);
-            }
-
-            IsScreenSharing = false;
-        }
-
-        // ─── 素材 ───
-
-        [RelayCommand]
-        private void AddImageSource()
-        {
-            if (GetSourceCount(SourceType.Image) >= MaxImageSources)
-            {
-                MessageBox.Show(I18n.T("Dialog.MaxImage"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            var dialog = new Microsoft.Win32.OpenFileDialog
-            {
-                Filter = I18n.T("Dialog.ImageFilter"),
-                Title = I18n.T("Dialog.PickImage")
-            };
-
-            if (dialog.ShowDialog() == true)
-            {
-                var img = new ImageSourceItem("");
-                if (!img.LoadImage(dialog.FileName))
-                {
-                    MessageBox.Show(I18n.T("Dialog.ImageLoadFailed"), I18n.T("Dialog.AddImageFailed"),
-                        MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                double canvasW = Compositor.CanvasWidth;
-                double canvasH = Compositor.CanvasHeight;
-                var b = img.GetBounds(new System.Windows.Rect(0, 0, canvasW, canvasH));
-                if (b.Width > 0 && b.Height > 0)
-                    img.SetDisplaySizeFromNative(b.Width, b.Height, canvasW * 0.6, canvasH * 0.6);
-                Compositor.AddSource(img);
-            }
-        }
-
-        [RelayCommand]
-        private void AddTextSource()
-        {
-            if (GetSourceCount(SourceType.Text) >= MaxTextSources)
-            {
-                MessageBox.Show(I18n.T("Dialog.MaxText"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            var text = new TextSource
-            {
-                Text = I18n.T("Source.TextPlaceholder"),
-                X = 20,
-                Y = 20
-            };
-            Compositor.AddSource(text);
-        }
-
-        [RelayCommand]
-        private void AddColorSource()
-        {
-            const int MaxColor = 1;
-            if (GetSourceCount(SourceType.Color) >= MaxColor)
-            {
-                MessageBox.Show(I18n.T("Dialog.MaxBackground"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            var color = new ColorSource
-            {
-                ColorHex = "#1E1E2E"
-            };
-            color.SetSize(Compositor.CanvasWidth, Compositor.CanvasHeight);
-            Compositor.AddSource(color);
-            Compositor.SendToBack(color);
-        }
-
-        [RelayCommand]
-        private void AddVideoFileSource()
-        {
-            if (GetSourceCount(SourceType.VideoFile) >= 2)
-            {
-                MessageBox.Show(I18n.T("Dialog.MaxVideo"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            var dialog = new Microsoft.Win32.OpenFileDialog
-            {
-                Title = I18n.T("Dialog.PickVideo"),
-                Filter = I18n.T("Dialog.VideoFilter")
-            };
-            if (dialog.ShowDialog() != true) return;
-
-            var src = new VideoFileSource();
-            src.FrameUpdated += () => Compositor.RequestRender();
-            src.LoadFile(dialog.FileName);
-            src.SetDisplaySizeFromNative(1280, 720, Compositor.CanvasWidth, Compositor.CanvasHeight, maxScale: 0.45);
-            Compositor.AddSource(src);
-            SelectedSource = src;
-            OnLogMessage(I18n.F("Log.VideoAdded", src.Name));
-        }
-
-        [RelayCommand]
-        private void AddAudioFileSource()
-        {
-            if (GetSourceCount(SourceType.AudioFile) >= 2)
-            {
-                MessageBox.Show(I18n.T("Dialog.MaxAudio"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            var dialog = new Microsoft.Win32.OpenFileDialog
-            {
-                Title = I18n.T("Dialog.PickAudio"),
-                Filter = I18n.T("Dialog.AudioFilter")
-            };
-            if (dialog.ShowDialog() != true) return;
-
-            var src = new AudioFileSource();
-            src.LoadFile(dialog.FileName);
-            Compositor.AddSource(src);
-        }
-
-        private int GetSourceCount(SourceType type)
-        {
-            int count = 0;
-            foreach (var s in Compositor.Sources)
-                if (s.Type == type) count++;
-            return count;
-        }
-
-        // ─── 场景持久化 ───
-
-        private void HookScenePersistence()
-        {
-            Compositor.Sources.CollectionChanged += OnSceneSourcesChanged;
-            for (int i = 0; i < Compositor.Sources.Count; i++)
-            {
-                SourceItem s = Compositor.Sources[i]; 
-                s.PropertyChanged += OnSceneSourcePropertyChanged;
-            }
-            _sceneSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
-            _sceneSaveTimer.Tick += (_, _) =>
-            {
-                _sceneSaveTimer!.Stop();
-                SaveSceneNow();
-            };
-        }
-
-        private void UnhookScenePersistence()
-        {
-            Compositor.Sources.CollectionChanged -= OnSceneSourcesChanged;
-            foreach (var s in Compositor.Sources)
-                s.PropertyChanged -= OnSceneSourcePropertyChanged;
-            if (_sceneSaveTimer != null)
-            {
-                _sceneSaveTimer.Stop();
-                _sceneSaveTimer = null;
-            }
-        }
-
-        private void OnSceneSourcesChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
-        {
-            if (e.OldItems != null)
-                foreach (SourceItem s in e.OldItems)
-                    s.PropertyChanged -= OnSceneSourcePropertyChanged;
-            if (e.NewItems != null)
-                foreach (SourceItem s in e.NewItems)
-                    s.PropertyChanged += OnSceneSourcePropertyChanged;
-            ScheduleSaveScene();
-        }
-
-        private void OnSceneSourcePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-        {
-            if (!IsPersistedSceneProperty(e.PropertyName)) return;
-            ScheduleSaveScene();
-        }
-
-        private static bool IsPersistedSceneProperty(string? name)
-        {
-            if (string.IsNullOrEmpty(name)) return false;
-            // 视频/音频播放进度属性高频触发，不应持久化，避免拖慢渲染
-            if (name.StartsWith("Media", StringComparison.Ordinal)) return false;
-            return name is "X" or "Y" or "Width" or "Height" or "ZOrder" or "Opacity"
-                or "IsVisible" or "CropLeft" or "CropTop" or "CropRight" or "CropBottom"
-                or "IsMirrored" or "LockAspectRatio"
-                or "Text" or "FontSize" or "FontColor" or "Bold" or "BgColor" or "ColorHex"
-                or "FilePath" or "Name";
-        }
-
-        private void ScheduleSaveScene()
-        {
-            if (_restoringScene || _isCleaningUp) return;
-            if (_sceneSaveTimer == null) return;
-            _sceneSaveTimer.Stop();
-            _sceneSaveTimer.Start();
-        }
-
-        public void SaveSceneNow()
-        {
-            if (_restoringScene) return;
-            try
-            {
-                var doc = new SceneDocument();
-                for (int i = 0; i < Compositor.Sources.Count; i++)
-                {
-                    SourceItem s = Compositor.Sources[i];
-                    if (s.Type == SourceType.RemoteVideo) continue;
-                    var dto = ToSceneDto(s);
-                    if (dto != null)
-                        doc.Sources.Add(dto);
-                }
-
-                SceneStore.Save(doc);
-            }
-            catch (Exception ex)
-            {
-                FileLogger.Warn($"保存场景异常: {ex.Message}");
-            }
-        }
+        IsConnectingRoom = true;
+        ShowStatus("Status.ConnectingRoom");
+        _connectionTimeoutTimer?.Stop();
+        _connectionTimeoutTimer?.Start();
+        FileLogger.Info($"发起进房请求: roomId={numericRoomId} loginUserId={UserId} rtcUserId={RtcUserIdOrPending()}");
+        var gen = ++_enterGeneration;
+        _ = EnterRoomWithUserSigAsync(numericRoomId, gen);
+        return true;
     }
 }
