@@ -31,7 +31,7 @@ internal static class WpfHelper
     private static void Slider_ClickToPosition(object? sender, MouseButtonEventArgs e)
     {
         if (sender is not Slider slider || slider.ActualWidth <= 0) return;
-        if (((FrameworkTemplate)slider.Template).FindName("PART_Track", slider) is not System.Windows.Controls.Primitives.Track track) return;
+        if (slider.Template.FindName("PART_Track", slider) is not System.Windows.Controls.Primitives.Track track) return;
         if (IsInsideElement(e.OriginalSource as DependencyObject, track.Thumb)) return;
 
         var position = e.GetPosition(track);

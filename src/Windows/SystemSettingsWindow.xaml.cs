@@ -24,7 +24,7 @@ public partial class SystemSettingsWindow : Window
         InitializeComponent();
         _vm = vm;
         _draft = AppSettings.CloneCurrent();
-        _deviceManager = (vm.TrtcService.Cloud as ITRTCCloud)?.getDeviceManager();
+        _deviceManager = vm.TrtcService.Cloud?.getDeviceManager();
         Loaded += (_, _) =>
         {
             LoadSettingsToUi();
