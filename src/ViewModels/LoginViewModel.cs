@@ -18,19 +18,19 @@ public partial class LoginViewModel : ObservableObject
 {
     private readonly AuthService _authService = new();
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _username = "";
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _rememberUsername = true;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _isLoading;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _errorMessage = "";
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _hasError;
 
     /// <summary>登录成功时通知 App 关闭登录窗、打开主窗口</summary>
