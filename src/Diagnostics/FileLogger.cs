@@ -188,25 +188,25 @@ public static class FileLogger
     {
         level = AppLogLevel.Info;
         if (string.IsNullOrWhiteSpace(text)) return false;
-        var upper = text.Trim();
-        if (upper.Contains("error", StringComparison.OrdinalIgnoreCase) ||
-            upper.Contains("fatal", StringComparison.OrdinalIgnoreCase))
+        var trimmed = text.Trim();
+        if (trimmed.Contains("error", StringComparison.OrdinalIgnoreCase) ||
+            trimmed.Contains("fatal", StringComparison.OrdinalIgnoreCase))
         {
             level = AppLogLevel.Error;
             return true;
         }
-        if (upper.Contains("warn", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Contains("warn", StringComparison.OrdinalIgnoreCase))
         {
             level = AppLogLevel.Warn;
             return true;
         }
-        if (upper.Contains("debug", StringComparison.OrdinalIgnoreCase) ||
-            upper.Contains("verbose", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Contains("debug", StringComparison.OrdinalIgnoreCase) ||
+            trimmed.Contains("verbose", StringComparison.OrdinalIgnoreCase))
         {
             level = AppLogLevel.Debug;
             return true;
         }
-        if (upper.Contains("info", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Contains("info", StringComparison.OrdinalIgnoreCase))
         {
             level = AppLogLevel.Info;
             return true;
