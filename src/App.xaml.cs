@@ -35,7 +35,7 @@ public partial class App : Application
         }
         base.OnStartup(e);
         FileLogger.Initialize();
-        WpfHelper.EnsureComboBoxHandlers();
+        WpfHelper.EnsureClassHandlers();
         AppSettings.Load();
         // 必须早于任何窗口与 ViewModel：它们的字段初始化就会调用 I18n.T
         I18n.Initialize(AppSettings.Current.UiLanguage);

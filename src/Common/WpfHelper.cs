@@ -14,7 +14,7 @@ internal static class WpfHelper
         EventManager.RegisterClassHandler(typeof(Slider), UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(Slider_ClickToPosition));
     }
 
-    public static void EnsureComboBoxHandlers()
+    public static void EnsureClassHandlers()
     {
         // 触发静态构造函数执行
     }
