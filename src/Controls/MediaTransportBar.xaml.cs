@@ -42,8 +42,8 @@ namespace FenlaRex.Controls
 
         private void AttachTransport(SourceItem? source)
         {
-            if (_transport is INotifyPropertyChanged oldAnn)
-                oldAnn.PropertyChanged -= Transport_PropertyChanged;
+            if (_transport is INotifyPropertyChanged oldNotifier)
+                oldNotifier.PropertyChanged -= Transport_PropertyChanged;
 
             _transport = source as IMediaTransport;
             if (_transport == null)
@@ -54,8 +54,8 @@ namespace FenlaRex.Controls
 
             Visibility = Visibility.Visible;
 
-            if (_transport is INotifyPropertyChanged ann)
-                ann.PropertyChanged += Transport_PropertyChanged;
+            if (_transport is INotifyPropertyChanged notifier)
+                notifier.PropertyChanged += Transport_PropertyChanged;
 
             RefreshUi();
         }
