@@ -7,7 +7,7 @@ namespace FenlaRex.Controls;
 public partial class DanmakuOverlay : UserControl
 {
     // 与系统设置中的字号选项一致：小 / 中 / 大
-    private static readonly double[] FontSizes = { 14, 16, 20 };
+    internal static readonly double[] FontSizes = { 14, 16, 20 };
 
     public DanmakuOverlay()
     {

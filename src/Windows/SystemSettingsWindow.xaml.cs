@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using trtc;
+using FenlaRex.Controls;
 using FenlaRex.Localization;
 using FenlaRex.Models;
 using FenlaRex.ViewModels;
@@ -156,9 +157,8 @@ public partial class SystemSettingsWindow : Window
     private void UpdatePreviewFontSize()
     {
         if (txtPreview == null) return;
-        double[] sizes = { 14, 16, 20 };
         var idx = cmbFontSize?.SelectedIndex ?? 0;
-        if (idx >= 0 && idx < sizes.Length)
-            txtPreview.FontSize = sizes[idx];
+        if (idx >= 0 && idx < DanmakuOverlay.FontSizes.Length)
+            txtPreview.FontSize = DanmakuOverlay.FontSizes[idx];
     }
 }
