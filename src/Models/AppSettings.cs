@@ -1,6 +1,7 @@
 using System.IO;
 using Newtonsoft.Json;
 using FenlaRex.Helpers;
+using FenlaRex.Localization;
 
 namespace FenlaRex.Models;
 
@@ -22,7 +23,7 @@ public class AppSettings
     public string SavedUsername { get; set; } = "";
     public bool MinimizeToTrayOnClose { get; set; } = true;
     public bool ShowTrayNotifications { get; set; } = true;
-    public string UiLanguage { get; set; } = "zh-CN";
+    public string UiLanguage { get; set; } = AppLanguages.DefaultCode;
     public bool AllowWindowCapture { get; set; }
     public string PreferredCameraName { get; set; } = "";
     public string PreferredCameraPid { get; set; } = "";

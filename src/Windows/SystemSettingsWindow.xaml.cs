@@ -101,7 +101,7 @@ public partial class SystemSettingsWindow : Window
 
     private void BtnSave_Click(object sender, RoutedEventArgs e)
     {
-        _draft.UiLanguage = (cmbLanguage.SelectedValue as string) ?? "zh-CN";
+        _draft.UiLanguage = (cmbLanguage.SelectedValue as string) ?? AppLanguages.DefaultCode;
         _draft.MinimizeToTrayOnClose = chkMinimizeOnClose.IsChecked == true;
         _draft.ShowTrayNotifications = chkTrayNotifications.IsChecked == true;
         _draft.AllowWindowCapture = chkAllowWindowCapture.IsChecked == true;
