@@ -219,7 +219,7 @@ public partial class MainViewModel : ObservableObject
         {
             OnLogMessage(text);
             // 编码子进程故障 → 轻量重启；其余 → 全路径恢复
-            if (msg != null && msg.Contains("RTMP 编码子进程故障: "))
+            if (msg != null && msg.Contains(CdnPusherProcess.LocalFaultPrefix))
             {
                 _ = RecoverLocalCdnWorkerAsync("local-cdn-err-" + (int)code);
             }
