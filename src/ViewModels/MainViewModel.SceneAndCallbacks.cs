@@ -113,10 +113,10 @@ public partial class MainViewModel : ObservableObject
                 if (GetSourceCount(SourceType.Screen) >= 2) return false;
                 return RestoreScreen(dto);
             case SourceType.Image:
-                if (GetSourceCount(SourceType.Image) >= 20) return false;
+                if (GetSourceCount(SourceType.Image) >= MaxImageSources) return false;
                 return RestoreImage(dto);
             case SourceType.Text:
-                if (GetSourceCount(SourceType.Text) >= 20) return false;
+                if (GetSourceCount(SourceType.Text) >= MaxTextSources) return false;
                 RestoreText(dto);
                 return true;
             case SourceType.Color:
@@ -139,7 +139,7 @@ public partial class MainViewModel : ObservableObject
         src.Name = string.IsNullOrWhiteSpace(dto.Name) ? src.Name : dto.Name;
         src.IsVisible = dto.IsVisible;
         src.Opacity = Math.Clamp(dto.Opacity, 0, 1);
-        src.Volume = Math.Clamp(dto.Volume, 0, 200);
+        src.Volume = Math.Clamp(dto.Volume, 0, SourceItem.MaxVolume);
         src.X = dto.X;
         src.Y = dto.Y;
         src.KeepRestoredDisplaySize();
