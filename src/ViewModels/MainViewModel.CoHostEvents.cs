@@ -2,7 +2,6 @@ using System;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using WpfApp = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

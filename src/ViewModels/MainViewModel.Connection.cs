@@ -11,7 +11,6 @@ using FenlaRex.Diagnostics;
 using FenlaRex.Models;
 using FenlaRex.Services;
 using FenlaRex.Localization;
-using Rect = System.Windows.Rect;
 
 namespace FenlaRex.ViewModels;
 
