@@ -445,8 +445,8 @@ public partial class MainWindow : Window
         foreach (var other in _vm.Compositor.Sources)
         {
             if (other == self || !other.IsVisible || other.Type == SourceType.AudioFile) continue;
-            bool deviceOrImage = other is ImageSourceItem || other is TextSource;
-            if (deviceOrImage) continue;
+            bool imageOrText = other is ImageSourceItem || other is TextSource;
+            if (imageOrText) continue;
             if (other.ZOrder <= self.ZOrder) continue;
 
             var otherRect = CanvasToScreenRect(other.GetBounds(canvasRect));
@@ -694,11 +694,11 @@ public partial class MainWindow : Window
         Canvas.SetTop(_selectionLabel, screen.Y - 18);
         if (_selectedSource != null)
         {
-            string cropTag2 = _selectedSource.HasCrop ? I18n.T("Main.CropTag") : "";
+            string cropTag = _selectedSource.HasCrop ? I18n.T("Main.CropTag") : "";
             bool cropUi = IsCropUiActive();
             _selectionLabel.Text = cropUi
-                ? I18n.F("Main.Cropping", _selectedSource.Name, cropTag2)
-                : I18n.F("Main.SelectionSize", _selectedSource.Name, (int)bounds.Width, (int)bounds.Height, cropTag2);
+                ? I18n.F("Main.Cropping", _selectedSource.Name, cropTag)
+                : I18n.F("Main.SelectionSize", _selectedSource.Name, (int)bounds.Width, (int)bounds.Height, cropTag);
             _selectionLabel.Foreground = cropUi ? SelectionStrokeCrop : System.Windows.Media.Brushes.White;
         }
 

@@ -44,11 +44,11 @@ public partial class MainViewModel : ObservableObject
             if (!ok || string.IsNullOrWhiteSpace(streamingUrl))
             {
                 _cdnRepublishInFlight = false;
-                var errNp = string.IsNullOrWhiteSpace(err) ? "未知错误" : err;
-                if (ApiAuth.IsExpiredMessage(errNp))
+                var shown = string.IsNullOrWhiteSpace(err) ? "未知错误" : err;
+                if (ApiAuth.IsExpiredMessage(shown))
                     SetStatusOverride("Status.AuthCannotRefresh");
                 else
-                    FailCdnPublishAndStop(-5, I18n.F("Cdn.UrlAgainFailed", errNp));
+                    FailCdnPublishAndStop(-5, I18n.F("Cdn.UrlAgainFailed", shown));
                 return;
             }
 
