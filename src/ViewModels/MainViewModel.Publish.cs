@@ -308,8 +308,7 @@ public partial class MainViewModel
                         return;
                     }
 
-                    var startTask = StartLocalCdnPushAsync(streamingUrl);
-                    var cdnCode = await startTask;
+                    var cdnCode = await StartLocalCdnPushAsync(streamingUrl);
 
                     if (_isCleaningUp || !_isStartingPublish)
                     {

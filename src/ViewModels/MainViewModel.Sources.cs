@@ -50,8 +50,7 @@ namespace FenlaRex.ViewModels
                 FileLogger.Info("系统音频回环: 已启动");
             }
 
-            int sdkVol = MapUiVolumeToSdk(AudioMixer.ScreenAudioVolume);
-            _trtc.SetSystemAudioLoopbackVolume(sdkVol);
+            _trtc.SetSystemAudioLoopbackVolume(MapUiVolumeToSdk(AudioMixer.ScreenAudioVolume));
         }
 
         /// <summary>
@@ -69,8 +68,7 @@ namespace FenlaRex.ViewModels
         private void ToggleCamera()
         {
             _cameraStoppedDueToUnplug = false;
-            var camCount = GetSourceCount(SourceType.Camera);
-            if (camCount >= 1)
+            if (GetSourceCount(SourceType.Camera) >= 1)
             {
                 MessageBox.Show(I18n.T("Dialog.MaxCamera"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -293,8 +291,7 @@ namespace FenlaRex.ViewModels
         [RelayCommand]
         private void ToggleScreenShare()
         {
-            var screenCount = GetSourceCount(SourceType.Screen);
-            if (screenCount >= 2)
+            if (GetSourceCount(SourceType.Screen) >= 2)
             {
                 MessageBox.Show(I18n.T("Dialog.MaxScreen"), I18n.T("Common.Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
