@@ -19,7 +19,7 @@ internal sealed partial class CdnPusherProcess : IDisposable
     internal const string WorkerArgument = "--cdn-worker";
     internal const string LocalFaultPrefix = "RTMP 编码子进程故障: ";
     private const int ProtocolVersion = 1, RpcTimeoutMs = 4000, MaxVideoBytes = 1920 * 1080 * 3 * 2, MaxAudioBytes = 48000 * 4;
-    // L1：音频队列仍未排空时超过此深度即告警（提前于触发 L2 的 8）。
+    // 音频队列仍未排空时超过此深度即告警（早于深度 8 时的故障处理）。
     private const int AudioQueueWarnDepth = 5;
     private static readonly ArrayPool<byte> FramePool = ArrayPool<byte>.Create(MaxVideoBytes, 8);
     private readonly object _ioSync = new object(), _disposeSync = new object();
@@ -75,7 +75,7 @@ internal sealed partial class CdnPusherProcess : IDisposable
         _onStatus = onStatus; _onError = onError; _onWarning = onWarning; _queueSync = new object(); _audioQueue = new Queue<QueuedFrame>(); _frameReady = new AutoResetEvent(false);
         string name = "IxranixCdn-" + Guid.NewGuid().ToString("N");
         _commands = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-        // M1：独立事件管道，仅用于推流状态回报。
+        // 独立事件管道，仅用于推流状态回报。
         _events = new NamedPipeServerStream(name + "-events", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         _reader = new BinaryReader(_commands, Encoding.UTF8, true); _writer = new BinaryWriter(_commands, Encoding.UTF8, true);
         var startInfo = CreateStartInfo(name);
@@ -137,14 +137,14 @@ internal sealed partial class CdnPusherProcess : IDisposable
                 if (Volatile.Read(ref _disposed) != 0 || Volatile.Read(ref _faulted) != 0) throw new IOException("RTMP 编码子进程已停止");
                 if (audio && _audioQueue.Count >= 8)
                 {
-                    // L2：音频未能排出，推流链路已停滞，转入编码子进程故障处理。
+                    // 音频未能排出，推流链路已停滞，转入编码子进程故障处理。
                     var stall = new IOException($"RTMP 音频发送队列持续阻塞 depth={_audioQueue.Count} sent={_sentVideoFrames}");
                     Fault(stall);
                     throw stall;
                 }
                 if (audio && _audioQueue.Count >= AudioQueueWarnDepth)
                 {
-                    // L1：记录队列逼近上限，便于定位是"队列慢慢堆满"还是"偶发尖峰"；_queueWarned 限频到队列清空后才重置。
+                    // 记录队列逼近上限，便于定位是"队列慢慢堆满"还是"偶发尖峰"；_queueWarned 限频到队列清空后才重置。
                     if (!_queueWarned)
                     {
                         _queueWarned = true;
@@ -269,7 +269,7 @@ internal sealed partial class CdnPusherProcess : IDisposable
             }
             catch (InvalidOperationException) { }
             catch (Exception ex) { reapFailure = ex; }
-            // D1：发送线程可能仍阻塞在本机 I/O 中，回收队列缓冲前必须先 Join 确认其退出。
+            // 发送线程可能仍阻塞在本机 I/O 中，回收队列缓冲前必须先 Join 确认其退出。
             if (reapFailure == null && _sender != null && _sender.IsAlive && !_sender.Join(5000))
                 reapFailure = new TimeoutException("RTMP 发送线程未退出");
         }

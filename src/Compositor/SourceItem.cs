@@ -29,7 +29,7 @@ public partial class SourceItem : ObservableObject
     private bool _layoutManaged;
     /// <summary>
     /// 摄像头已断开：保持布局槽位（历史宽高不变），仅渲染侧停止贴帧避免冻结末帧误导主播。
-    /// 会议多宫格格子显示“对方未开启摄像头”，普通源不绘制任何矩形壳(需求 29)。
+    /// 会议多宫格格子显示“对方未开启摄像头”，普通源不绘制任何矩形壳。
     /// </summary>
     private volatile bool _cameraOff;
     public MeetingTileChrome? MeetingChrome;
@@ -46,7 +46,7 @@ public partial class SourceItem : ObservableObject
     /// <summary>Text sources auto-size to content and don't support manual resize.</summary>
     public bool IsResizable => Type != SourceType.Text && !IsRemoteVideoType;
 
-    /// <summary>Whether this source type supports manual size override (M2 design: crop vs scale).</summary>
+    /// <summary>Whether this source type supports manual size override (crop vs scale).</summary>
     public bool HasManualSize => Type != SourceType.Text && !IsRemoteVideoType;
 
     /// <summary>Whether this source type can maintain its native aspect ratio while resizing.</summary>
@@ -329,7 +329,7 @@ public partial class SourceItem : ObservableObject
         if (nativeWidth <= 0 || nativeHeight <= 0)
             return;
 
-        // 相机 keep 模式（含 _firstFrameAspectApplied 后仍守卫）：绝不缩放 Width/Height(需求 15.4 / P2-6)。
+        // 相机 keep 模式（含 _firstFrameAspectApplied 后仍守卫）：绝不缩放 Width/Height。
         if (_keepRestoredDisplaySize)
         {
             SetNativeDimensions(nativeWidth, nativeHeight);
