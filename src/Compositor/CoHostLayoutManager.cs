@@ -154,7 +154,7 @@ public class CoHostLayoutManager
         for (var i = 0; i < remotes.Count; i++)
         {
             var r = remotes[i];
-            if (i >= 1)
+            if (i >= PipMaxCount)
             {
                 r.IsVisible = false;
                 r.MeetingTile = false;

@@ -110,7 +110,7 @@ public class VideoCompositor
 
         _previewTimer = new DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
         {
-            Interval = TimeSpan.FromMilliseconds(1000.0 / 12) // 空闲/非推流预览 12fps，低 CPU
+            Interval = TimeSpan.FromMilliseconds(1000.0 / PreviewFps) // 空闲/非推流预览 12fps，低 CPU
         };
         _previewTimer.Tick += OnPreviewTick;
 
@@ -190,7 +190,7 @@ public class VideoCompositor
 
     public void SetPerformanceMode(bool highPerformance)
     {
-        _previewTimer.Interval = TimeSpan.FromMilliseconds(1000.0 / 12);
+        _previewTimer.Interval = TimeSpan.FromMilliseconds(1000.0 / PreviewFps);
     }
 
     public void Start()
