@@ -309,19 +309,19 @@ public partial class ImageSourceItem : SourceItem
         bitmap.EndInit();
         bitmap.Freeze();
 
-        var src = bitmap.PixelWidth;
+        var srcW = bitmap.PixelWidth;
         var srcH = bitmap.PixelHeight;
-        if (src <= 0 || srcH <= 0)
+        if (srcW <= 0 || srcH <= 0)
             return;
 
         var converted = new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0);
         converted.Freeze();
-        var buf = new byte[src * srcH * 4];
-        converted.CopyPixels(buf, src * 4, 0);
+        var buf = new byte[srcW * srcH * 4];
+        converted.CopyPixels(buf, srcW * 4, 0);
 
         lock (_imgLock)
         {
-            _fullW = src;
+            _fullW = srcW;
             _fullH = srcH;
             _fullBgra = buf;
         }

@@ -494,11 +494,11 @@ public class VideoCompositor
         int vw = 0, vh = 0;
         if (!source.CameraOff)
         {
-            _frameBuffers.TryGetValue(source.Id, out var gvBuf);
-            if (source.CopyBgraFrame(ref gvBuf, out vw, out vh) && vw > 0 && vh > 0)
+            _frameBuffers.TryGetValue(source.Id, out var bgraBuf);
+            if (source.CopyBgraFrame(ref bgraBuf, out vw, out vh) && vw > 0 && vh > 0)
             {
-                _frameBuffers[source.Id] = gvBuf!;
-                video = Mat.FromPixelData(vh, vw, MatType.CV_8UC4, gvBuf!);
+                _frameBuffers[source.Id] = bgraBuf!;
+                video = Mat.FromPixelData(vh, vw, MatType.CV_8UC4, bgraBuf!);
             }
         }
         try
