@@ -348,8 +348,8 @@ internal sealed class FilePcmPump : IDisposable
 
         try
         {
-            var backMs = queuedSamples * 10000000L / OutputRate;
-            var target = _stream.CurrentTime - TimeSpan.FromTicks(backMs);
+            var backTicks = queuedSamples * TimeSpan.TicksPerSecond / OutputRate;
+            var target = _stream.CurrentTime - TimeSpan.FromTicks(backTicks);
             _stream.CurrentTime = target < TimeSpan.Zero ? TimeSpan.Zero : target;
         }
         catch
