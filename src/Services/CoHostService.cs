@@ -33,21 +33,21 @@ public class CoHostService
         try
         {
             var r = root.Value;
-            if (!r.TryGetProperty("data", out var dateEl) || dateEl.ValueKind != JsonValueKind.Object)
+            if (!r.TryGetProperty("data", out var dataEl) || dataEl.ValueKind != JsonValueKind.Object)
             {
                 return (false, "配置数据为空", null);
             }
 
-            var acceptType = CoHostAcceptTypes.Normalize(GetInt(dateEl, "acceptType"));
+            var acceptType = CoHostAcceptTypes.Normalize(GetInt(dataEl, "acceptType"));
 
             var cfg = new CoHostConfig
             {
-                IsAdmin = GetBool(dateEl, "isAdmin"),
-                IsStart = GetBool(dateEl, "isStart"),
-                LockMode = GetBool(dateEl, "lockMode"),
-                WaitingMode = GetBool(dateEl, "waitingMode"),
+                IsAdmin = GetBool(dataEl, "isAdmin"),
+                IsStart = GetBool(dataEl, "isStart"),
+                LockMode = GetBool(dataEl, "lockMode"),
+                WaitingMode = GetBool(dataEl, "waitingMode"),
                 AcceptType = acceptType,
-                RtcUserId = FirstNonEmpty(GetStr(dateEl, "id"), GetStr(dateEl, "userId")),
+                RtcUserId = FirstNonEmpty(GetStr(dataEl, "id"), GetStr(dataEl, "userId")),
             };
             return (true, "", cfg);
         }
@@ -285,27 +285,27 @@ public class CoHostService
 
     private static string ReadPassword(JsonElement root)
     {
-        if (!root.TryGetProperty("data", out var dateEl))
+        if (!root.TryGetProperty("data", out var dataEl))
         {
             return GetStr(root, "password");
         }
 
-        return dateEl.ValueKind switch
+        return dataEl.ValueKind switch
         {
-            JsonValueKind.String => dateEl.GetString() ?? "",
-            JsonValueKind.Object => GetStr(dateEl, "password"),
+            JsonValueKind.String => dataEl.GetString() ?? "",
+            JsonValueKind.Object => GetStr(dataEl, "password"),
             _ => "",
         };
     }
 
     private static IEnumerable<JsonElement> EnumerateUserArray(JsonElement root)
     {
-        if (!root.TryGetProperty("data", out var dateEl) || dateEl.ValueKind != JsonValueKind.Array)
+        if (!root.TryGetProperty("data", out var dataEl) || dataEl.ValueKind != JsonValueKind.Array)
         {
             yield break;
         }
 
-        foreach (var item in dateEl.EnumerateArray())
+        foreach (var item in dataEl.EnumerateArray())
         {
             if (item.ValueKind == JsonValueKind.Object)
             {
