@@ -34,19 +34,19 @@ namespace FenlaRex.Services
             return n;
         }
 
-        private static object TranslateField(List<FieldDef> contrast, Cursor infos)
+        private static object TranslateField(List<FieldDef> fields, Cursor cursor)
         {
             var result = new Dictionary<string, object?>();
-            foreach (var item in contrast)
+            foreach (var item in fields)
             {
                 if (item.Child != null)
                 {
-                    result[item.Key] = TranslateField(item.Child, infos);
+                    result[item.Key] = TranslateField(item.Child, cursor);
                 }
                 else
                 {
-                    int length = int.Parse(infos.UntreatedKey.Substring(infos.KeyIndex, item.Size), NumberStyles.HexNumber);
-                    infos.KeyIndex += item.Size;
+                    int length = int.Parse(cursor.UntreatedKey.Substring(cursor.KeyIndex, item.Size), NumberStyles.HexNumber);
+                    cursor.KeyIndex += item.Size;
                     string val = "";
                     if (length == 0)
                     {
@@ -54,8 +54,8 @@ namespace FenlaRex.Services
                     }
                     else
                     {
-                        val = infos.UntreatedValue.Substring(infos.ValueIndex, length);
-                        infos.ValueIndex += length;
+                        val = cursor.UntreatedValue.Substring(cursor.ValueIndex, length);
+                        cursor.ValueIndex += length;
                     }
                     if (item.Type == "Number" && val != null)
                         result[item.Key] = double.Parse(val, CultureInfo.InvariantCulture);
@@ -74,22 +74,22 @@ namespace FenlaRex.Services
                 if (!int.TryParse(text.AsSpan(0, 1), out int mediaType) || mediaType < 0 || mediaType >= MediaTypes.Count)
                     return null;
                 string untreated = text.Substring(1);
-                var infor = new List<FieldDef>(Basic);
-                infor.AddRange(MediaTypes[mediaType]);
+                var fields = new List<FieldDef>(Basic);
+                fields.AddRange(MediaTypes[mediaType]);
                 int needLen = BasicLen + MediaTypesLen[mediaType];
                 if (untreated.Length < needLen)
                 {
                     Diagnostics.FileLogger.Info($"[CommentDecoder] 数据过短 untreated.Length={untreated.Length} < keyLen={needLen} mediaType={mediaType}");
                     return null;
                 }
-                var infos = new Cursor
+                var cursor = new Cursor
                 {
                     UntreatedKey = untreated.Substring(0, needLen),
                     UntreatedValue = untreated.Substring(needLen),
                     KeyIndex = 0,
                     ValueIndex = 0
                 };
-                var obj = TranslateField(infor, infos) as Dictionary<string, object?>;
+                var obj = TranslateField(fields, cursor) as Dictionary<string, object?>;
                 if (obj == null) return null;
                 if (obj.TryGetValue("type", out var tVal) && tVal is double tDouble && tDouble == 0)
                 {
