@@ -1,14 +1,14 @@
-using Fl = FenlaRex.Diagnostics.FileLogger;
+using FenlaRex.Diagnostics;
 
 namespace FenlaRex.Services;
 
 public static class HttpDebugLog
 {
-    public static bool Enabled => EnvironmentConfig.IsBeta && Fl.Verbose;
+    public static bool Enabled => EnvironmentConfig.IsBeta && FileLogger.Verbose;
 
     public static void Info(string message)
     {
         if (!Enabled) return;
-        Fl.Info(message);
+        FileLogger.Info(message);
     }
 }

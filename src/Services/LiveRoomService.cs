@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using FenlaRex.Helpers;
 using FenlaRex.Models;
-using Fl = FenlaRex.Diagnostics.FileLogger;
+using FenlaRex.Diagnostics;
 
 namespace FenlaRex.Services;
 
@@ -44,7 +44,7 @@ public class LiveRoomService
 
             if (!resp.IsSuccessStatusCode)
             {
-                Fl.Warn($"启动 Token 探测 HTTP {(int)resp.StatusCode}，按网络失败处理");
+                FileLogger.Warn($"启动 Token 探测 HTTP {(int)resp.StatusCode}，按网络失败处理");
                 return null;
             }
 
@@ -58,14 +58,14 @@ public class LiveRoomService
                     if (code == 401) return false;
                     if (code != 0)
                     {
-                        Fl.Warn($"启动 Token 探测业务码 {code}，按网络失败处理");
+                        FileLogger.Warn($"启动 Token 探测业务码 {code}，按网络失败处理");
                         return null;
                     }
                 }
             }
             catch (Exception ex)
             {
-                Fl.Warn("启动 Token 探测解析响应失败: " + ex.Message);
+                FileLogger.Warn("启动 Token 探测解析响应失败: " + ex.Message);
                 return null;
             }
 
@@ -73,7 +73,7 @@ public class LiveRoomService
         }
         catch (Exception ex)
         {
-            Fl.Warn("启动 Token 探测失败（按有效处理）: " + ex.Message);
+            FileLogger.Warn("启动 Token 探测失败（按有效处理）: " + ex.Message);
             return null;
         }
     }
@@ -106,7 +106,7 @@ public class LiveRoomService
             if (!response.IsSuccessStatusCode)
             {
                 var err = $"服务器错误 HTTP {(int)response.StatusCode}";
-                Fl.Warn($"直播间列表失败: {err}");
+                FileLogger.Warn($"直播间列表失败: {err}");
                 return (false, new List<LiveRoom>(), false, err);
             }
 
@@ -118,7 +118,7 @@ public class LiveRoomService
             if (code != 0)
             {
                 var err = string.IsNullOrWhiteSpace(msg) ? $"接口返回错误 code={code}" : msg;
-                Fl.Warn($"直播间列表失败: code={code} msg={msg}");
+                FileLogger.Warn($"直播间列表失败: code={code} msg={msg}");
                 return (false, new List<LiveRoom>(), false, err);
             }
 
@@ -194,12 +194,12 @@ public class LiveRoomService
                     hasMore = JsonReadHelper.GetInt32(data, "pageNum", 0) < JsonReadHelper.GetInt32(data, "pages", 0);
             }
 
-            Fl.Info($"直播间列表获取成功: {rooms.Count} 个房间, hasMore={hasMore}");
+            FileLogger.Info($"直播间列表获取成功: {rooms.Count} 个房间, hasMore={hasMore}");
             return (true, rooms, hasMore, "");
         }
         catch (Exception ex)
         {
-            Fl.Error("直播间列表请求异常", ex);
+            FileLogger.Error("直播间列表请求异常", ex);
             return (false, new List<LiveRoom>(), false, FormatNetworkError(ex));
         }
     }

@@ -1,7 +1,7 @@
 using System.Net.Http;
 using System.Text.Json;
 using FenlaRex.Helpers;
-using NL = FenlaRex.Diagnostics.FileLogger;
+using FenlaRex.Diagnostics;
 
 namespace FenlaRex.Services;
 
@@ -48,7 +48,7 @@ public class RtcService
         var url = JsonReadHelper.GetString(data, "streamingUrl", "");
         if (string.IsNullOrWhiteSpace(url))
         {
-            NL.Warn("获取推流地址失败: 响应缺少 data.streamingUrl");
+            FileLogger.Warn("获取推流地址失败: 响应缺少 data.streamingUrl");
             return (false, null, "获取推流地址失败: 服务器返回数据异常");
         }
         return (true, url, "");
@@ -70,7 +70,7 @@ public class RtcService
                 return (false, default, ApiAuth.ExpiredMessage);
             if (!resp.IsSuccessStatusCode)
             {
-                NL.Warn($"{what}失败: HTTP {(int)resp.StatusCode}");
+                FileLogger.Warn($"{what}失败: HTTP {(int)resp.StatusCode}");
                 return (false, default, $"{what}失败: HTTP {(int)resp.StatusCode}");
             }
             using var doc = JsonDocument.Parse(text);
@@ -79,19 +79,19 @@ public class RtcService
             var msg = JsonReadHelper.GetString(root, "msg", "");
             if (code != 0)
             {
-                NL.Warn($"{what}失败: code={code} msg={msg}");
+                FileLogger.Warn($"{what}失败: code={code} msg={msg}");
                 return (false, default, string.IsNullOrWhiteSpace(msg) ? $"{what}失败 code={code}" : msg);
             }
             if (!JsonReadHelper.TryGetObject(root, "data", out var data))
             {
-                NL.Warn($"{what}失败: 响应缺少 data");
+                FileLogger.Warn($"{what}失败: 响应缺少 data");
                 return (false, default, $"{what}失败: 服务器返回数据异常");
             }
             return (true, data.Clone(), "");
         }
         catch (Exception ex)
         {
-            NL.Error($"{what}异常", ex);
+            FileLogger.Error($"{what}异常", ex);
             return (false, default, "网络请求失败，请检查网络连接");
         }
     }

@@ -1,8 +1,8 @@
 using System.Runtime.InteropServices;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using PF = FenlaRex.Helpers.PcmMath;
-using NL = FenlaRex.Diagnostics.FileLogger;
+using FenlaRex.Helpers;
+using FenlaRex.Diagnostics;
 
 namespace FenlaRex.Services;
 
@@ -54,7 +54,7 @@ sealed class WasapiPcmRing : IDisposable
                 try { dev = enumerator.GetDevice(deviceId); }
                 catch (Exception ex)
                 {
-                    NL.Warn("WasapiPcmRing 指定麦失败，改用默认多媒体设备: " + ex.Message);
+                    FileLogger.Warn("WasapiPcmRing 指定麦失败，改用默认多媒体设备: " + ex.Message);
                     dev = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
                 }
             }
@@ -68,19 +68,19 @@ sealed class WasapiPcmRing : IDisposable
             try
             {
                 using var epVol = dev.AudioEndpointVolume;
-                NL.Info($"WasapiPcmRing mic device=\"{dev.FriendlyName}\" " +
+                FileLogger.Info($"WasapiPcmRing mic device=\"{dev.FriendlyName}\" " +
                         $"endpointVol={epVol.MasterVolumeLevelScalar:F2} mute={epVol.Mute}");
             }
             catch (Exception ex)
             {
-                NL.Info("WasapiPcmRing 读取麦端点音量失败: " + ex.Message);
+                FileLogger.Info("WasapiPcmRing 读取麦端点音量失败: " + ex.Message);
             }
 
             return TryStartMicOnDevice(dev);
         }
         catch (Exception ex)
         {
-            NL.Warn("WasapiPcmRing 麦克风启动失败: " + ex.Message);
+            FileLogger.Warn("WasapiPcmRing 麦克风启动失败: " + ex.Message);
             return false;
         }
     }
@@ -97,25 +97,25 @@ sealed class WasapiPcmRing : IDisposable
         {
             var cap = new ProcessLoopbackCapture();
             cap.DataAvailable += (data, len) => PushConverted(data, len, cap.Format);
-            cap.Failed += ex => NL.Error("系统音频进程排除采集中断", ex);
+            cap.Failed += ex => FileLogger.Error("系统音频进程排除采集中断", ex);
             cap.Start();
             _processLoopback = cap;
             _started = true;
-            NL.Info("系统音频采集已启动：排除当前进程树，嘉宾监听不会被数字回采");
+            FileLogger.Info("系统音频采集已启动：排除当前进程树，嘉宾监听不会被数字回采");
             return true;
         }
         catch (Exception ex)
         {
             _processLoopback?.Dispose();
             _processLoopback = null;
-            NL.Warn($"进程排除采集不可用（{ex.Message}），退回端点回环；建议佩戴耳机，避免嘉宾监听被回采");
+            FileLogger.Warn($"进程排除采集不可用（{ex.Message}），退回端点回环；建议佩戴耳机，避免嘉宾监听被回采");
             try
             {
                 return StartCaptureOnce(new WasapiLoopbackCapture(), "loopback");
             }
             catch (Exception ex2)
             {
-                NL.Warn("WasapiPcmRing 系统回环启动失败: " + ex2.Message);
+                FileLogger.Warn("WasapiPcmRing 系统回环启动失败: " + ex2.Message);
                 return false;
             }
         }
@@ -140,8 +140,8 @@ sealed class WasapiPcmRing : IDisposable
                 if (ar > peak) peak = ar;
                 int ml = (l * gain256) / 256, mr = (r * gain256) / 256;
                 int di = i * 2;
-                dstInterleaved[di] = PF.Clamp16(dstInterleaved[di] + ml);
-                dstInterleaved[di + 1] = PF.Clamp16(dstInterleaved[di + 1] + mr);
+                dstInterleaved[di] = PcmMath.Clamp16(dstInterleaved[di] + ml);
+                dstInterleaved[di + 1] = PcmMath.Clamp16(dstInterleaved[di + 1] + mr);
                 _read = (_read + 2) % _ring.Length;
                 _count--;
             }
@@ -193,11 +193,11 @@ sealed class WasapiPcmRing : IDisposable
             }
             catch (Exception ex)
             {
-                NL.Info("WasapiPcmRing mic " + a.Tag + " 不可用: " + ex.Message);
+                FileLogger.Info("WasapiPcmRing mic " + a.Tag + " 不可用: " + ex.Message);
                 try { cap?.Dispose(); } catch { }
             }
         }
-        NL.Warn("WasapiPcmRing 麦克风各采样格式均无法打开");
+        FileLogger.Warn("WasapiPcmRing 麦克风各采样格式均无法打开");
         return false;
     }
 
@@ -212,13 +212,13 @@ sealed class WasapiPcmRing : IDisposable
             _format = capture.WaveFormat;
             capture.StartRecording();
             _started = true;
-            NL.Info($"WasapiPcmRing {tag} format={_format.SampleRate}Hz ch={_format.Channels} " +
+            FileLogger.Info($"WasapiPcmRing {tag} format={_format.SampleRate}Hz ch={_format.Channels} " +
                     $"{_format.Encoding} bits={_format.BitsPerSample} share={capture.ShareMode}");
             return true;
         }
         catch (Exception ex)
         {
-            NL.Info("WasapiPcmRing " + tag + " 启动失败: " + ex.Message);
+            FileLogger.Info("WasapiPcmRing " + tag + " 启动失败: " + ex.Message);
             try { capture.DataAvailable -= OnData; } catch { }
             try { capture.Dispose(); } catch { }
             _capture = null;
@@ -251,7 +251,7 @@ sealed class WasapiPcmRing : IDisposable
         var fmt = _format;
         if (fmt == null) return;
         try { PushConverted(e.Buffer, e.BytesRecorded, fmt); }
-        catch (Exception ex) { NL.WarnThrottled("wasapi-convert", "WasapiPcmRing 转换失败: " + ex.Message, 15000); }
+        catch (Exception ex) { FileLogger.WarnThrottled("wasapi-convert", "WasapiPcmRing 转换失败: " + ex.Message, 15000); }
     }
 
     // ================= 格式转换 + 入队 =================
