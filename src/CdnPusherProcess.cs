@@ -78,8 +78,7 @@ internal sealed partial class CdnPusherProcess : IDisposable
         // 独立事件管道，仅用于推流状态回报。
         _events = new NamedPipeServerStream(name + "-events", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         _reader = new BinaryReader(_commands, Encoding.UTF8, true); _writer = new BinaryWriter(_commands, Encoding.UTF8, true);
-        var startInfo = CreateStartInfo(name);
-        _process = new Process { StartInfo = startInfo };
+        _process = new Process { StartInfo = CreateStartInfo(name) };
         try
         {
             if (!_process.Start()) throw new IOException("无法启动 RTMP 编码子进程");

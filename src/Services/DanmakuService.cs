@@ -536,7 +536,6 @@ public sealed class DanmakuService : IDisposable
             {
                 FileLogger.Info($"弹幕: 礼物字段 giftName={GetDictString(giftDict, "giftName")} aliasName={GetDictString(giftDict, "aliasName")} count={GetDictNumber(giftDict, "count")}");
                 var giftName = GetDictString(giftDict, "giftName");
-                var aliasName = GetDictString(giftDict, "aliasName");
                 var count = GetDictNumber(giftDict, "count");
                 if (!string.IsNullOrEmpty(giftName))
                 {
