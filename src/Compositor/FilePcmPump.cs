@@ -1,6 +1,5 @@
 using NAudio.Dsp;
 using NAudio.Wave;
-using Timer = System.Threading.Timer;
 using FenlaRex.Diagnostics;
 using FenlaRex.Services;
 
